@@ -133,8 +133,8 @@ Publication retry authenticates the original file and reuses its key/release.
                 // pdf or web is rejected.
                 var kind = values.GetValueOrDefault("content-kind", "pdf") switch
                 {
-                    "pdf" => ProtectedPackageKind.Pdf,
-                    "web" => ProtectedPackageKind.Web,
+                    "pdf" => ProtectedPackageKind.Document,
+                    "web" => ProtectedPackageKind.StaticWeb,
                     _ => throw new ArgumentException("Choose --content-kind pdf or web.")
                 };
                 // For web packages the content ID goes through ContentIdentifier.FromName, while
@@ -143,7 +143,7 @@ Publication retry authenticates the original file and reuses its key/release.
                 var receipt = await PdfPackagingEngine.Package(
                     ResolveCredentials(values), applicationId,
                     Required(values, "title"),
-                    kind == ProtectedPackageKind.Web
+                    kind == ProtectedPackageKind.StaticWeb
                         ? ContentIdentifier.FromName(Required(values, "content-id"))
                         : Required(values, "content-id"),
                     Required(values, "input"), Required(values, "output"),

@@ -169,6 +169,32 @@ public static partial class PdfPackagingEngine
         return receipt;
     }
 
+    /// <summary>
+    /// Refuses, before any network call, an input that is empty, larger than a package may hold, or
+    /// not a PDF: it must begin with the %PDF- header and carry the %%EOF marker in its last 1 KiB.
+    /// The stream is left at the position it had.
+    /// </summary>
+    public static void ValidateInput(Stream input)
+    {
+        var start = input.Position;
+        var length = input.Length - start;
+        if (length > PdfPackage.MaximumPlaintextBytes)
+            throw new InvalidDataException("PDF exceeds the 128 MiB limit.");
+        var head = new byte[5];
+        var tail = new byte[(int)Math.Min(1024, Math.Max(0, length))];
+        try
+        {
+            if (length < head.Length || input.ReadAtLeast(head, head.Length, false) < head.Length ||
+                !head.AsSpan().SequenceEqual("%PDF-"u8))
+                throw new InvalidDataException("Select a PDF document; the input is not a PDF.");
+            input.Position = start + length - tail.Length;
+            input.ReadExactly(tail);
+            if (tail.AsSpan().IndexOf("%%EOF"u8) < 0)
+                throw new InvalidDataException("Select a complete PDF document; the input has no end-of-file marker.");
+        }
+        finally { input.Position = start; }
+    }
+
     private static void SaveReceipt(string folder, PdfPackagingReceipt receipt)
     {
         var name = receipt.ContentKind == "web" ? WebReceiptName : ReceiptName;

@@ -82,7 +82,7 @@ public static class PdfPackaging
         ValidateInput(input);
         var credentials = Credentials(args);
         using var api = new PdfPackagingApiClient(credentials);
-        var options = await api.Options(ct, validateConsoleBindings: false, validateBackgroundExtensions: true);
+        var options = await api.Options(ct, includeWeb: false, includeProfiles: true);
         var app = Guid.Parse(args.Require("application-id"));
         if (!options.Applications.Any(a => a.Id == app))
         {

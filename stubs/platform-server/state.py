@@ -21,6 +21,12 @@ class State:
         self.sign_ins = {}
         self.uploads = {}
         self.update = None
+        # PDF and web releases (pdf.py): catalog of options, contents by external ID, test sessions.
+        self.pdf_catalog = None
+        self.pdf_contents = {}
+        self.pdf_sessions = {}
+        # Packaging sessions (sessions.py): bytes of managed storage the environment may fill.
+        self.storage_quota_bytes = 50 * 1024 ** 3
 
     def base_url(self):
         return f"http://127.0.0.1:{self.port}"
