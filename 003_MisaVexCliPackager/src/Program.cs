@@ -170,9 +170,9 @@ internal partial class Program
                     return 1;
                 }
             }
-            // Diagnostics are initialized for every other top-level command except version and the
-            // help spellings, which stay free of diagnostic files.
-            var isDiagnosticsSupervisor = !CrashDiagnostics.IsWorker && firstArgument is not ("version" or "help" or "--help" or "-h");
+            // Diagnostics are initialized for every other command, and in a supervised worker, except
+            // version and the help spellings, which stay free of diagnostic files.
+            var isDiagnosticsSupervisor = firstArgument is not ("version" or "help" or "--help" or "-h");
             if (isDiagnosticsSupervisor)
                 CrashDiagnostics.Initialize(args);
             // Progress is started before dispatch and finished with the final exit code.

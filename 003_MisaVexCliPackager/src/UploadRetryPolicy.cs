@@ -90,7 +90,8 @@ internal sealed class UploadRetryPolicy(Func<TimeSpan, CancellationToken, Task>?
 	internal static bool IsTransientStatus(HttpStatusCode status) => status is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests || ((int)status >= 500 && (int)status < 600);
 }
 
-internal sealed class UploadHttpException : HttpRequestException
+internal sealed class UploadHttpException(HttpStatusCode statusCode, TimeSpan? retryAfter)
+	: HttpRequestException($"The upload service returned HTTP {(int)statusCode}.", null, statusCode)
 {
-	internal TimeSpan? RetryAfter { get; }
+	internal TimeSpan? RetryAfter { get; } = retryAfter;
 }
