@@ -205,9 +205,9 @@ public static partial class CustomizedPackagingPlanner
             // The source appears once as the audio original and once per rendition as a video
             // original. With no video, only the audio entry remains, which later makes the package
             // audio-only.
-            originals.Add(new CustomizedPackagingInput(sourceFileName, "audio", sourceAudioName, sourceAudioLanguage));
+            originals.Add(new CustomizedPackagingInput(sourceFileName, "audio", sourceAudioName, sourceAudioLanguage, null, 0, 0, null));
             originals.AddRange(renditions.Select(rendition => new CustomizedPackagingInput(sourceFileName, "video", rendition.Label,
-                BitrateBitsPerSecond: rateControl == "predictable-bitrate" ? rendition.TargetBitrateKbps * 1_000L : null,
+                Language: null, VideoBandwidth: rateControl == "predictable-bitrate" ? rendition.TargetBitrateKbps * 1_000L : null,
                 Width: rendition.Width, Height: rendition.Height, TrackType: rendition.TrackType)));
         }
 
