@@ -164,12 +164,7 @@ public static class MediaInputPlanner
                 }
                 // A duration of 0 means FFprobe gave none, and it disables this check. For
                 // example, audio at 120.0 s and video at 122.5 s differ by 2.5 s and fail.
-                if (audioProbe.DurationSeconds > 0 && videoProbe.DurationSeconds > 0 &&
-                    Math.Abs(audioProbe.DurationSeconds - videoProbe.DurationSeconds) > 2)
-                {
-                    throw new InvalidOperationException(
-                        $"The {video.Label} and audio inputs differ in duration by more than two seconds.");
-                }
+                FfmpegEncodingRunner.ValidateAudioDuration(video.Label, audioProbe.DurationSeconds, videoProbe.DurationSeconds);
                 // Alignment is checked for every video whenever probing runs; without
                 // configuration, the segment length defaults to 6 seconds.
                 var keyFrames = await probeRunner.ProbeVideoKeyFrameTimesAsync(video.Path, cancellationToken);
