@@ -76,49 +76,21 @@ internal partial class Program
                 configuration.ClearLead, configuration.MpdFileName ?? "manifest.mpd",
                 configuration.M3u8FileName ?? "master.m3u8", configuration.GeneratePssh,
                 configuration.OnDemand || configuration.OutputSingleFile, configuration.Mp4Subtitle);
-            var outputs = session.EffectiveOutputs;
-            var completed = new List<CompletedOutputRequest>();
-            for (var index = 0; index < outputs.Count; index++)
-            {
-                var directory = await PackageOutputAsync(api, session, outputs[index], inputs, shaka, outputRoot,
-                    settings, index, outputs.Count, cancellationToken);
-                DashAudioTrackWriter.Apply(Path.Combine(directory, settings.MpdFileName), inputs.AudioInputs);
-                CustomizedManifestWriter.Apply(directory, contentId, configuration, inputs);
-                CliProgress.Phase("verifying", 60 + 24 * (index + 1) / outputs.Count - 2,
-                    $"Verifying the manifests of output {index + 1} of {outputs.Count}...");
-                completed.Add(VerifyPackagedOutput(outputRoot, directory, outputs[index]));
-            }
-
-            inputs.CleanupOrThrow();
-            CliProgress.Phase("recording", 84, "Recording the verified package with MISAVEX...");
-            var primary = completed[0].ManifestPaths;
-            await api.CompleteAsync(session.Id, new CompletionRequest(
-                VersionInfo.Version, shakaVersion, OperatingSystemDescription(),
-                primary.TryGetValue("dash", out var dash) ? dash : primary.Values.First(),
-                primary, completed), cancellationToken);
+            await PackageVerifyAndCompleteAsync(api, session, inputs, shaka, outputRoot, settings, shakaVersion,
+                directory =>
+                {
+                    DashAudioTrackWriter.Apply(Path.Combine(directory, settings.MpdFileName), inputs.AudioInputs);
+                    CustomizedManifestWriter.Apply(directory, contentId, configuration, inputs);
+                }, cancellationToken);
         }
         catch (Exception exception)
         {
-            inputs?.Cleanup();
-            CrashDiagnostics.Log?.Write(exception.ToString());
-            CliProgress.Phase("failed", null, "Packaging failed; reporting the redacted failure to MISAVEX...");
-            await api.FailAsync(session.Id, new FailureRequest(
-                VersionInfo.Version, shakaVersion, OperatingSystemDescription(),
-                ClassifyErrorCode(exception), SensitiveTextRedactor.Redact(exception.Message)), CancellationToken.None);
+            await ReportFailureAsync(api, session.Id, inputs, shakaVersion, exception);
             throw;
         }
 
         Console.WriteLine($"Protected package verified and recorded: {outputRoot}");
-        if (upload)
-        {
-            CliProgress.Phase("uploading", 86, "Uploading the protected package to MISAVEX managed storage...");
-            await UploadFilesAsync(api, session.Id, outputRoot, ResolveUploadConcurrency(arguments), cancellationToken);
-        }
-        else
-        {
-            Console.WriteLine("Upload is off; the protected package stays in the output folder. Publish it later with the upload command.");
-        }
-        return 0;
+        return await UploadUnlessOffAsync(api, session.Id, outputRoot, arguments, upload, cancellationToken);
     }
 
     /// <summary>

@@ -79,35 +79,12 @@ internal partial class Program
             PackagingRenditionCatalog.ValidatePlan(plan);
 
             var settings = new OutputPackagingSettings(session.EncodingConfiguration?.SegmentDuration ?? 6);
-            var outputs = session.EffectiveOutputs;
-            var completed = new List<CompletedOutputRequest>();
-            for (var index = 0; index < outputs.Count; index++)
-            {
-                var directory = await PackageOutputAsync(api, session, outputs[index], plan, shaka, outputRoot,
-                    settings, index, outputs.Count, cancellationToken);
-                CliProgress.Phase("verifying", 60 + 24 * (index + 1) / outputs.Count - 2,
-                    $"Verifying the manifests of output {index + 1} of {outputs.Count}...");
-                completed.Add(VerifyPackagedOutput(outputRoot, directory, outputs[index]));
-            }
-
-            // The clear renditions go before completion is reported: a package is never marked
-            // complete while unprotected copies remain.
-            plan.CleanupOrThrow();
-            CliProgress.Phase("recording", 84, "Recording the verified package with MISAVEX...");
-            var primary = completed[0].ManifestPaths;
-            await api.CompleteAsync(session.Id, new CompletionRequest(
-                VersionInfo.Version, shakaVersion, OperatingSystemDescription(),
-                primary.TryGetValue("dash", out var dash) ? dash : primary.Values.First(),
-                primary, completed), cancellationToken);
+            await PackageVerifyAndCompleteAsync(api, session, plan, shaka, outputRoot, settings, shakaVersion,
+                null, cancellationToken);
         }
         catch (Exception exception)
         {
-            plan?.Cleanup();
-            CrashDiagnostics.Log?.Write(exception.ToString());
-            CliProgress.Phase("failed", null, "Packaging failed; reporting the redacted failure to MISAVEX...");
-            await api.FailAsync(session.Id, new FailureRequest(
-                VersionInfo.Version, shakaVersion, OperatingSystemDescription(),
-                ClassifyErrorCode(exception), SensitiveTextRedactor.Redact(exception.Message)), CancellationToken.None);
+            await ReportFailureAsync(api, session.Id, plan, shakaVersion, exception);
             if (exception is OperationCanceledException)
                 throw;
             await Console.Error.WriteLineAsync(PackagingSessionFeedback.ForPackagingFailure(exception.Message));
@@ -117,10 +94,75 @@ internal partial class Program
         Console.WriteLine($"Protected package verified and recorded: {outputRoot}");
         // Upload runs after completion, so an upload failure leaves a completed package that the
         // upload command can publish later.
-        if (ResolveUploadEnabled(arguments))
+        return await UploadUnlessOffAsync(api, session.Id, outputRoot, arguments, ResolveUploadEnabled(arguments), cancellationToken);
+    }
+
+    /// <summary>
+    /// Packages and verifies every output of the session in turn, removes the clear inputs and
+    /// records the completion with the first output's manifests as the primary ones.
+    /// afterPackaging, when given, runs on each output folder before it is verified.
+    /// </summary>
+    private static async Task PackageVerifyAndCompleteAsync(
+        PackagingApiClient api,
+        PackagingSession session,
+        MediaInputPlan plan,
+        ShakaPackagerRunner shaka,
+        string outputRoot,
+        OutputPackagingSettings settings,
+        string shakaVersion,
+        Action<string>? afterPackaging,
+        CancellationToken cancellationToken)
+    {
+        var outputs = session.EffectiveOutputs;
+        var completed = new List<CompletedOutputRequest>();
+        for (var index = 0; index < outputs.Count; index++)
+        {
+            var directory = await PackageOutputAsync(api, session, outputs[index], plan, shaka, outputRoot,
+                settings, index, outputs.Count, cancellationToken);
+            afterPackaging?.Invoke(directory);
+            CliProgress.Phase("verifying", 60 + 24 * (index + 1) / outputs.Count - 2,
+                $"Verifying the manifests of output {index + 1} of {outputs.Count}...");
+            completed.Add(VerifyPackagedOutput(outputRoot, directory, outputs[index]));
+        }
+
+        // The clear renditions go before completion is reported: a package is never marked
+        // complete while unprotected copies remain.
+        plan.CleanupOrThrow();
+        CliProgress.Phase("recording", 84, "Recording the verified package with MISAVEX...");
+        var primary = completed[0].ManifestPaths;
+        await api.CompleteAsync(session.Id, new CompletionRequest(
+            VersionInfo.Version, shakaVersion, OperatingSystemDescription(),
+            primary.TryGetValue("dash", out var dash) ? dash : primary.Values.First(),
+            primary, completed), cancellationToken);
+    }
+
+    /// <summary>
+    /// Removes the clear inputs left by a failed run and reports the failure to the server with
+    /// its error code and the redacted message. The report is sent even when the run was cancelled.
+    /// </summary>
+    private static async Task ReportFailureAsync(
+        PackagingApiClient api, Guid sessionId, MediaInputPlan? plan, string shakaVersion, Exception exception)
+    {
+        plan?.Cleanup();
+        CrashDiagnostics.Log?.Write(exception.ToString());
+        CliProgress.Phase("failed", null, "Packaging failed; reporting the redacted failure to MISAVEX...");
+        await api.FailAsync(sessionId, new FailureRequest(
+            VersionInfo.Version, shakaVersion, OperatingSystemDescription(),
+            ClassifyErrorCode(exception), SensitiveTextRedactor.Redact(exception.Message)), CancellationToken.None);
+    }
+
+    /// <summary>
+    /// Uploads the recorded package when upload is on, or says where it stays when it is off.
+    /// Returns 0.
+    /// </summary>
+    private static async Task<int> UploadUnlessOffAsync(
+        PackagingApiClient api, Guid sessionId, string outputRoot, CliArguments arguments, bool upload,
+        CancellationToken cancellationToken)
+    {
+        if (upload)
         {
             CliProgress.Phase("uploading", 86, "Uploading the protected package to MISAVEX managed storage...");
-            await UploadFilesAsync(api, session.Id, outputRoot, ResolveUploadConcurrency(arguments), cancellationToken);
+            await UploadFilesAsync(api, sessionId, outputRoot, ResolveUploadConcurrency(arguments), cancellationToken);
         }
         else
         {

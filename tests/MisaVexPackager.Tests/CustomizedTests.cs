@@ -13,17 +13,9 @@ using System.Xml.Linq;
 namespace MisaVexPackager.Tests;
 
 [Collection("platform")]
-public sealed class CustomizedTests
+public sealed class CustomizedTests(PlatformServer server) : PlatformTest(server)
 {
     private const string WisePlaySystem = "urn:uuid:3d5e6d35-9b9a-41e8-b843-dd3c6e72c42c";
-    private readonly PlatformServer _server;
-    private readonly string _folder = Paths.NewFolder();
-
-    public CustomizedTests(PlatformServer server)
-    {
-        _server = server;
-        Programs.Home = Paths.NewFolder();
-    }
 
     [Fact]
     public void SourceLadderPackagesVerifiedCbcsAndCencOutputsWithTheCustomizedManifests()
@@ -153,13 +145,6 @@ public sealed class CustomizedTests
     private ProgramResult Package(string output, IDictionary<string, string?>? environment, params string[] options) =>
         Programs.Cli(["package", "--server", _server.Url, .. options, "--ffprobe", "ffprobe", "--shaka", Paths.Shaka,
             "--no-upload", "-o", output], environment);
-
-    private static Dictionary<string, string?> Credentials() => new()
-    {
-        ["MISAVEX_PACKAGER_SITE_ID"] = PlatformServer.SiteId.ToString(),
-        ["MISAVEX_PACKAGER_ACCESS_KEY"] = PlatformServer.AccessKey,
-        ["MISAVEX_PACKAGER_KMS_TOKEN"] = PlatformServer.KmsToken,
-    };
 
     private static string? DefaultKid(XElement set) => set.Descendants()
         .Where(element => element.Name.LocalName == "ContentProtection")

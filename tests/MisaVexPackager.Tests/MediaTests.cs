@@ -4,7 +4,6 @@
  * guided Packaging Session modes (legacy, pre-encoded and automatic encoding) down to protected
  * DASH and HLS outputs that verify accepts, with the refusals and reported failures around them.
  */
-using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MisaVex.CliPackager;
@@ -12,18 +11,8 @@ using MisaVex.CliPackager;
 namespace MisaVexPackager.Tests;
 
 [Collection("platform")]
-public sealed class MediaTests
+public sealed class MediaTests(PlatformServer server) : PlatformTest(server)
 {
-    private static readonly HttpClient Http = new();
-    private readonly PlatformServer _server;
-    private readonly string _folder = Paths.NewFolder();
-
-    public MediaTests(PlatformServer server)
-    {
-        _server = server;
-        Programs.Home = Paths.NewFolder();
-    }
-
     [Fact]
     public void InspectDescribesTheStreamsOfAFile()
     {
@@ -188,16 +177,6 @@ public sealed class MediaTests
         Assert.Equal("The HD 720p and audio inputs differ in duration by more than two seconds.", error.Message);
     }
 
-    private static Dictionary<string, string?> Credentials(string server) => new()
-    {
-        ["MISAVEX_PACKAGER_SERVER"] = server,
-        ["MISAVEX_PACKAGER_SITE_ID"] = PlatformServer.SiteId.ToString(),
-        ["MISAVEX_PACKAGER_ACCESS_KEY"] = PlatformServer.AccessKey,
-        ["MISAVEX_PACKAGER_KMS_TOKEN"] = PlatformServer.KmsToken,
-    };
-
-    private static Dictionary<string, string?> Token(string token) => new() { ["MISAVEX_PACKAGING_TOKEN"] = token };
-
     /// <summary>Eight seconds of H.264 video at the given size with AAC audio and a keyframe every four seconds.</summary>
     private string Rendition(string name, int width, int height, int keyframeSeconds = 4) => Media.Make(_folder, name,
         "-f", "lavfi", "-i", $"testsrc=size={width}x{height}:rate=25:duration=8",
@@ -221,21 +200,6 @@ public sealed class MediaTests
         ["drmSystems"] = new JsonArray(drmSystems.Select(system => (JsonNode)system).ToArray()),
         ["trackTypes"] = new JsonArray("audio", "video_sd", "video_hd"), ["encryptAudio"] = true,
     };
-
-    /// <summary>Creates a guided session through the stand-in's console route; returns its id and one-time token.</summary>
-    private (string SessionId, string Token) CreateSession(JsonObject body)
-    {
-        using var request = new HttpRequestMessage(HttpMethod.Post, _server.Url + "/stand-in/packaging-sessions")
-        {
-            Content = JsonContent.Create(body),
-        };
-        request.Headers.Add("X-MISAVEX-Client-Id", PlatformServer.AccessKey);
-        request.Headers.Add("X-MISAVEX-Client-Secret", PlatformServer.KmsToken);
-        using var response = Http.Send(request);
-        var answer = JsonNode.Parse(response.Content.ReadAsStringAsync().Result)!;
-        Assert.True(response.IsSuccessStatusCode, answer.ToJsonString());
-        return ((string)answer["sessionId"]!, (string)answer["packagingAccessToken"]!);
-    }
 
     private JsonNode ReadSession(string sessionId, string token)
     {

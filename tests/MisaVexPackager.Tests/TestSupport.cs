@@ -1,12 +1,15 @@
 /*
  * Shared test plumbing: the platform stand-in server started once for the test run, the programs
  * started as child processes from the test output folder (where the build copies them), a private
- * home folder for each run so saved profiles and preferences stay apart, and small media made by
+ * home folder for each run so saved profiles and preferences stay apart, the base of the tests that
+ * run against the stand-in (credentials, session token, guided sessions), and small media made by
  * ffmpeg at test time.
  */
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -82,6 +85,57 @@ public sealed class PlatformServer : IDisposable
 
 [CollectionDefinition("platform")]
 public sealed class PlatformCollection : ICollectionFixture<PlatformServer>;
+
+/// <summary>
+/// A test of the CLI against the platform stand-in: a work folder and a home folder of its own for
+/// each test, the environments that authenticate, and guided sessions created on the stand-in.
+/// </summary>
+public abstract class PlatformTest
+{
+    protected static readonly HttpClient Http = new();
+    protected readonly PlatformServer _server;
+    protected readonly string _folder = Paths.NewFolder();
+
+    protected PlatformTest(PlatformServer server)
+    {
+        _server = server;
+        Programs.Home = Paths.NewFolder();
+    }
+
+    /// <summary>The environment's credentials and, when given, the server address.</summary>
+    protected static Dictionary<string, string?> Credentials(string? server = null)
+    {
+        var environment = new Dictionary<string, string?>
+        {
+            ["MISAVEX_PACKAGER_SITE_ID"] = PlatformServer.SiteId.ToString(),
+            ["MISAVEX_PACKAGER_ACCESS_KEY"] = PlatformServer.AccessKey,
+            ["MISAVEX_PACKAGER_KMS_TOKEN"] = PlatformServer.KmsToken,
+        };
+        if (server is not null)
+        {
+            environment["MISAVEX_PACKAGER_SERVER"] = server;
+        }
+        return environment;
+    }
+
+    /// <summary>The environment of a guided run: the session's one-time token.</summary>
+    protected static Dictionary<string, string?> Token(string token) => new() { ["MISAVEX_PACKAGING_TOKEN"] = token };
+
+    /// <summary>Creates a guided session through the stand-in's console route; returns its id and one-time token.</summary>
+    protected (string SessionId, string Token) CreateSession(JsonObject body)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, _server.Url + "/stand-in/packaging-sessions")
+        {
+            Content = JsonContent.Create(body),
+        };
+        request.Headers.Add("X-MISAVEX-Client-Id", PlatformServer.AccessKey);
+        request.Headers.Add("X-MISAVEX-Client-Secret", PlatformServer.KmsToken);
+        using var response = Http.Send(request);
+        var answer = JsonNode.Parse(response.Content.ReadAsStringAsync().Result)!;
+        Assert.True(response.IsSuccessStatusCode, answer.ToJsonString());
+        return ((string)answer["sessionId"]!, (string)answer["packagingAccessToken"]!);
+    }
+}
 
 public static class Paths
 {

@@ -13,18 +13,8 @@ using System.Text.Json.Nodes;
 namespace MisaVexPackager.Tests;
 
 [Collection("platform")]
-public sealed class UploadTests
+public sealed class UploadTests(PlatformServer server) : PlatformTest(server)
 {
-    private static readonly HttpClient Http = new();
-    private readonly PlatformServer _server;
-    private readonly string _folder = Paths.NewFolder();
-
-    public UploadTests(PlatformServer server)
-    {
-        _server = server;
-        Programs.Home = Paths.NewFolder();
-    }
-
     [Fact]
     public void UploadPublishesTheFolderAndARerunSkipsTheStoredObjects()
     {
@@ -32,7 +22,7 @@ public sealed class UploadTests
         var bytes = Directory.GetFiles(input, "*", SearchOption.AllDirectories).Sum(file => new FileInfo(file).Length);
         string[] upload = ["upload", "--server", _server.Url, "--session", sessionId, "--input", input];
 
-        var first = Programs.Cli(upload, new Dictionary<string, string?> { ["MISAVEX_PACKAGING_TOKEN"] = token });
+        var first = Programs.Cli(upload, Token(token));
         Assert.True(first.ExitCode == 0, first.Output + first.Error);
         Assert.Contains($"MISAVEX published 3 protected objects ({bytes:N0} bytes)", first.Output);
         Assert.DoesNotContain("Skipped", first.Output);
@@ -41,7 +31,7 @@ public sealed class UploadTests
         // One segment changes with its length kept: only its SHA-256 tells it apart, so it is the
         // one object sent again.
         File.WriteAllBytes(Path.Combine(input, "video", "1.m4s"), RandomNumberGenerator.GetBytes(3000));
-        var again = Programs.Cli(upload, Credentials());
+        var again = Programs.Cli(upload, Credentials(_server.Url));
         Assert.True(again.ExitCode == 0, again.Output + again.Error);
         Assert.Contains("Skipped 2 objects already uploaded with matching byte length and SHA-256.", again.Output);
         Assert.Contains($"MISAVEX published 3 protected objects ({bytes:N0} bytes)", again.Output);
@@ -52,7 +42,7 @@ public sealed class UploadTests
     {
         var (sessionId, token, input) = CompletedSession("presigned-urls");
         string[] upload = ["upload", "--server", _server.Url, "--session", sessionId, "--input", input, "--upload-concurrency", "2"];
-        foreach (var environment in new[] { new() { ["MISAVEX_PACKAGING_TOKEN"] = token }, Credentials() })
+        foreach (var environment in new[] { Token(token), Credentials(_server.Url) })
         {
             var result = Programs.Cli(upload, environment);
             Assert.True(result.ExitCode == 0, result.Output + result.Error);
@@ -67,7 +57,7 @@ public sealed class UploadTests
         var (sessionId, token) = CreateSession(new JsonObject());
         var result = Programs.Cli(["package", "--server", _server.Url, "--session", sessionId, "-o", Path.Combine(_folder, "out"),
             "--shaka", Paths.Shaka, "--input", Media.VideoWithAudio(_folder), "--ffprobe", "ffprobe"],
-            new Dictionary<string, string?> { ["MISAVEX_PACKAGING_TOKEN"] = token });
+            Token(token));
         Assert.True(result.ExitCode == 0, result.Output + result.Error);
         Assert.Contains("MISAVEX published ", result.Output);
         Assert.Contains("/manifest.mpd", result.Output);
@@ -79,7 +69,7 @@ public sealed class UploadTests
     {
         var (sessionId, token) = CreateSession("temporary-credentials");
         var result = Programs.Cli(["upload", "--server", _server.Url, "--session", sessionId, "--input", ProtectedFolder(Guid.Empty)],
-            new Dictionary<string, string?> { ["MISAVEX_PACKAGING_TOKEN"] = token });
+            Token(token));
         Assert.Equal(1, result.ExitCode);
         Assert.Contains("The upload command requires a locally completed Packaging Session.", result.Error);
         Assert.DoesNotContain("Requesting", result.Output);
@@ -108,19 +98,11 @@ public sealed class UploadTests
     {
         var input = ProtectedFolder(Guid.NewGuid());
         using var held = new FileStream(input + ".misavex-upload.lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-        var result = Programs.Cli(["upload", "--server", _server.Url, "--session", Guid.NewGuid().ToString(), "--input", input], Credentials());
+        var result = Programs.Cli(["upload", "--server", _server.Url, "--session", Guid.NewGuid().ToString(), "--input", input], Credentials(_server.Url));
         Assert.Equal(1, result.ExitCode);
         Assert.Contains("Another upload may be using this protected folder.", result.Error);
         Assert.DoesNotContain("Requesting", result.Output);
     }
-
-    private Dictionary<string, string?> Credentials() => new()
-    {
-        ["MISAVEX_PACKAGER_SERVER"] = _server.Url,
-        ["MISAVEX_PACKAGER_SITE_ID"] = PlatformServer.SiteId.ToString(),
-        ["MISAVEX_PACKAGER_ACCESS_KEY"] = PlatformServer.AccessKey,
-        ["MISAVEX_PACKAGER_KMS_TOKEN"] = PlatformServer.KmsToken,
-    };
 
     /// <summary>
     /// A session taken through its key exchange and completed as the packager does, with a
@@ -156,20 +138,6 @@ public sealed class UploadTests
     /// <summary>Creates a guided session through the stand-in's console route.</summary>
     private (string SessionId, string Token) CreateSession(string uploadMode) =>
         CreateSession(new JsonObject { ["packagingFormat"] = "dash-cenc", ["trackTypes"] = new JsonArray("video_sd"), ["uploadMode"] = uploadMode });
-
-    private (string SessionId, string Token) CreateSession(JsonObject body)
-    {
-        using var request = new HttpRequestMessage(HttpMethod.Post, _server.Url + "/stand-in/packaging-sessions")
-        {
-            Content = JsonContent.Create(body),
-        };
-        request.Headers.Add("X-MISAVEX-Client-Id", PlatformServer.AccessKey);
-        request.Headers.Add("X-MISAVEX-Client-Secret", PlatformServer.KmsToken);
-        using var response = Http.Send(request);
-        var answer = JsonNode.Parse(response.Content.ReadAsStringAsync().Result)!;
-        Assert.True(response.IsSuccessStatusCode, answer.ToJsonString());
-        return ((string)answer["sessionId"]!, (string)answer["packagingAccessToken"]!);
-    }
 
     private static string Send(HttpMethod method, string url, string token, HttpContent? content)
     {
