@@ -157,7 +157,7 @@ public sealed class ShakaPackagerRunner(string executablePath)
     }
 
     /// <summary>
-    /// For example "in=/tmp/hd.mp4,stream=video,init_segment=video-hd/init.mp4,
+    /// For example "in=/media/hd.mp4,stream=video,init_segment=video-hd/init.mp4,
     /// segment_template=video-hd/$Number$.m4s,drm_label=video_hd,playlist_name=video-hd/main.m3u8".
     /// </summary>
     private static string StreamDescriptor(ShakaStream stream, ShakaPackagingRequest request)
