@@ -21,7 +21,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
-using AppUi = Avalonia.Controls.Application;
+using AppUi = Avalonia.Application;
 using MisaVex.Packager.Shared;
 
 namespace MisaVex.Packager.Desktop;

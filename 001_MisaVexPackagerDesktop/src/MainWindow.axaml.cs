@@ -243,7 +243,7 @@ public sealed partial class MainWindow : Window
         this.FindControl<Button>("BrowserSignOut").Click += BrowserSignOut_Click;
         this.FindControl<Button>("SaveCredentials").Click += SaveCredentials_Click;
         this.FindControl<Button>("TestCredentials").Click += TestCredentials_Click;
-        this.FindControl<Button>("AddFiles").Click += AddFiles_Click;
+        this.FindControl<Button>("AddFiles").Click += BrowseSources;
         this.FindControl<Button>("RemoveFiles").Click += RemoveFiles_Click;
         this.FindControl<Button>("ChooseOutput").Click += ChooseOutput_Click;
         // If the help page cannot be launched, a log line tells the user to open it manually
@@ -453,7 +453,7 @@ public sealed partial class MainWindow : Window
         CancelBatch.IsEnabled = false;
         try
         {
-            var profile = await PackagerBrowserLogin.SignInAsync(message => CredentialMessage.Text = message, CancellationToken.None);
+            var profile = await PackagerBrowserLogin.SignInAsync(message => { CredentialMessage.Text = message; AppendLog(message); }, CancellationToken.None);
             DisplayProfile(profile);
             RegenerateTemplate();
         }

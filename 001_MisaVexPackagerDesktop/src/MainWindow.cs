@@ -93,6 +93,7 @@ public sealed partial class MainWindow : Window
         InitializeComponent();
         Title = $"MISAVEX 6.0 Multi-DRM Packager for Media · {Program.ReleaseVersion}";
         BatchGrid.ItemsSource = _items;
+        UseIdentityTemplates();
         PopulateChoices();
         WireEvents();
         Closing += MainWindow_Closing;
