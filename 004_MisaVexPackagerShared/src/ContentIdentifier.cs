@@ -14,10 +14,11 @@ namespace MisaVex.ProtectedContent.Core;
 public static class ContentIdentifier
 {
     /// <summary>The longest content ID the packaging service accepts.</summary>
-    public const int MaximumLength = 200;
+    private const int MaximumLength = 200;
 
     private const int HashLength = 12;
 
+    /// <summary>The content ID derived from name; throws when nothing of it can be kept.</summary>
     public static string FromName(string name)
     {
         if (string.IsNullOrWhiteSpace(name))
@@ -43,10 +44,12 @@ public static class ContentIdentifier
         if (!nonAscii)
             return ascii.Length == 0
                 ? throw new ArgumentException("The content ID needs at least one letter or digit.")
-                : ascii.Length > MaximumLength ? ascii[..MaximumLength].TrimEnd('-', '.') : ascii;
+                : Shorten(ascii, MaximumLength);
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(composed)))[..HashLength].ToLowerInvariant();
-        if (ascii.Length > MaximumLength - HashLength - 1)
-            ascii = ascii[..(MaximumLength - HashLength - 1)].TrimEnd('-', '.');
+        ascii = Shorten(ascii, MaximumLength - HashLength - 1);
         return ascii.Length == 0 ? hash : ascii + "-" + hash;
     }
+
+    /// <summary>Cuts text to length, without a trailing hyphen or dot where it was cut.</summary>
+    private static string Shorten(string text, int length) => text.Length > length ? text[..length].TrimEnd('-', '.') : text;
 }

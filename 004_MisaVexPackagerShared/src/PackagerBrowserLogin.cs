@@ -17,8 +17,6 @@ namespace MisaVex.Packager.Shared;
 /// <summary>Browser sign-in and sign-out of MISAVEX Packager profiles.</summary>
 public static class PackagerBrowserLogin
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-
     private sealed record SignInStarted(Guid SignInId, string PollToken, string VerificationUrl,
         DateTimeOffset ExpiresAt, int IntervalSeconds);
 
@@ -34,9 +32,9 @@ public static class PackagerBrowserLogin
         var server = PackagerCredentialProfileStore.ConfiguredServer();
         using var http = CreateClient(server);
         using var started = await http.PostAsJsonAsync("api/v1/packager-sign-ins",
-            new { client = "MISAVEX Packager", machineName = Environment.MachineName }, Json, ct);
+            new { client = "MISAVEX Packager", machineName = Environment.MachineName }, ct);
         await EnsureSuccessAsync(started, ct);
-        var signIn = await started.Content.ReadFromJsonAsync<SignInStarted>(Json, ct)
+        var signIn = await started.Content.ReadFromJsonAsync<SignInStarted>(ct)
                      ?? throw new InvalidOperationException("The MISAVEX server returned an empty sign-in.");
         // Only a web address is handed to the browser.
         if (!Uri.TryCreate(signIn.VerificationUrl, UriKind.Absolute, out var page) || page.Scheme is not ("http" or "https"))
@@ -52,11 +50,11 @@ public static class PackagerBrowserLogin
         {
             await Task.Delay(interval, waiting.Token);
             using var polled = await http.PostAsJsonAsync($"api/v1/packager-sign-ins/{signIn.SignInId:D}/complete",
-                new { pollToken = signIn.PollToken }, Json, waiting.Token);
+                new { pollToken = signIn.PollToken }, waiting.Token);
             // 202 Accepted: not approved yet.
             if (polled.StatusCode == HttpStatusCode.Accepted) continue;
             await EnsureSuccessAsync(polled, ct);
-            var issued = await polled.Content.ReadFromJsonAsync<IssuedCredential>(Json, ct)
+            var issued = await polled.Content.ReadFromJsonAsync<IssuedCredential>(ct)
                          ?? throw new InvalidOperationException("The MISAVEX server returned an empty credential.");
             return PackagerCredentialProfileStore.Save(ProfileName(issued.EnvironmentName), server, issued.SiteId,
                 issued.AccessKey, issued.KmsToken, makeDefault, issued.CredentialId, issued.DisplayName,
@@ -83,12 +81,13 @@ public static class PackagerBrowserLogin
         PackagerCredentialProfileStore.Delete(profile.Name);
     }
 
-    /// <summary>A client for the platform server, with the server as the base address.</summary>
+    /// <summary>
+    /// A client for the platform server, with the server as the base address. Request and answer
+    /// bodies use the web JSON defaults of System.Net.Http.Json.
+    /// </summary>
     internal static HttpClient CreateClient(string server)
     {
-        if (!Uri.TryCreate(server.Trim().TrimEnd('/') + "/", UriKind.Absolute, out var baseAddress)
-            || baseAddress.Scheme is not ("http" or "https"))
-            throw new InvalidOperationException($"The server must be an absolute HTTP or HTTPS URL: {server}");
+        var baseAddress = new Uri(PackagerCredentialProfileStore.CheckServer(server).TrimEnd('/') + "/");
         var http = new HttpClient { BaseAddress = baseAddress, Timeout = TimeSpan.FromSeconds(45) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("MISAVEX-Packager");
         return http;

@@ -20,7 +20,6 @@ public static class PackagerCredentialProfileStore
     private const string ProfilesFile = "profiles.json";
     private const string SecretsFile = "profile-secrets.json";
     private const string CredentialTargetPrefix = "MISAVEX Packager/";
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
     /// <summary>
     /// Resolves each value from the explicit argument, then the named profile (or the default one
@@ -75,7 +74,7 @@ public static class PackagerCredentialProfileStore
         PackagerLocalState.EnsureMigrated();
         var path = Path.Combine(PackagerLocalState.ConfigurationDirectory, ProfilesFile);
         if (!File.Exists(path)) return [];
-        return JsonSerializer.Deserialize<List<PackagerCredentialProfile>>(File.ReadAllText(path), Json) ?? [];
+        return JsonSerializer.Deserialize<List<PackagerCredentialProfile>>(File.ReadAllText(path), PackagerLocalState.Json) ?? [];
     }
 
     /// <summary>
@@ -99,7 +98,7 @@ public static class PackagerCredentialProfileStore
         if (index >= 0) profiles[index] = profile;
         else profiles.Add(profile);
         WriteSecret(name, access, token);
-        WriteFile(ProfilesFile, JsonSerializer.Serialize(profiles, Json), false);
+        WriteFile(ProfilesFile, JsonSerializer.Serialize(profiles, PackagerLocalState.Json), false);
         return profile;
     }
 
@@ -121,15 +120,16 @@ public static class PackagerCredentialProfileStore
         else
         {
             var secrets = ReadSecrets();
-            if (secrets.Remove(Key(profile.Name))) WriteFile(SecretsFile, JsonSerializer.Serialize(secrets, Json), true);
+            if (secrets.Remove(Key(profile.Name))) WriteFile(SecretsFile, JsonSerializer.Serialize(secrets, PackagerLocalState.Json), true);
         }
-        WriteFile(ProfilesFile, JsonSerializer.Serialize(List().Where(p => !SameName(p.Name, profile.Name)), Json), false);
+        WriteFile(ProfilesFile, JsonSerializer.Serialize(List().Where(p => !SameName(p.Name, profile.Name)), PackagerLocalState.Json), false);
     }
 
     /// <summary>The server named by MISAVEX_PACKAGER_SERVER, else the built-in address.</summary>
     internal static string ConfiguredServer() => Variable("MISAVEX_PACKAGER_SERVER") ?? DefaultServer;
 
-    private static string CheckServer(string server)
+    /// <summary>The trimmed server address; throws unless it is an absolute HTTP or HTTPS URL.</summary>
+    internal static string CheckServer(string server)
     {
         var value = server.Trim();
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
@@ -154,30 +154,19 @@ public static class PackagerCredentialProfileStore
         }
         var secrets = ReadSecrets();
         secrets[Key(name)] = token;
-        WriteFile(SecretsFile, JsonSerializer.Serialize(secrets, Json), true);
+        WriteFile(SecretsFile, JsonSerializer.Serialize(secrets, PackagerLocalState.Json), true);
     }
 
     private static Dictionary<string, string> ReadSecrets()
     {
         var path = Path.Combine(PackagerLocalState.ConfigurationDirectory, SecretsFile);
         return File.Exists(path)
-            ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path), Json) ?? []
+            ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path), PackagerLocalState.Json) ?? []
             : [];
     }
 
-    /// <summary>
-    /// Writes a whole file through a temporary one moved into place; off Windows a secret file is
-    /// created readable and writable by the user only.
-    /// </summary>
     private static void WriteFile(string fileName, string text, bool secret)
-    {
-        var folder = Directory.CreateDirectory(PackagerLocalState.ConfigurationDirectory).FullName;
-        var temporary = Path.Combine(folder, $".{fileName}.{Guid.NewGuid():N}.tmp");
-        var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
-        if (secret && !OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-        using (var writer = new StreamWriter(temporary, options)) writer.Write(text);
-        File.Move(temporary, Path.Combine(folder, fileName), true);
-    }
+        => PackagerLocalState.ReplaceFile(Path.Combine(PackagerLocalState.ConfigurationDirectory, fileName), text, secret);
 
     /// <summary>Generic credentials of Windows Credential Manager (advapi32 Cred* functions).</summary>
     private static class WindowsCredentials

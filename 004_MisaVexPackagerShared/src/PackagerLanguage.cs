@@ -14,7 +14,7 @@ public static class PackagerLanguage
 {
     public const string English = "en";
     /// <summary>The UI languages, English first.</summary>
-    public static IReadOnlyList<string> Languages { get; } = [English, "zh-Hans", "es"];
+    private static readonly string[] Languages = [English, "zh-Hans", "es"];
 
     private static readonly Lazy<Dictionary<string, Dictionary<string, string>>> Catalog = new(LoadCatalog);
     private static string? _current;
@@ -36,7 +36,7 @@ public static class PackagerLanguage
         {
             using var document = JsonDocument.Parse(File.ReadAllText(path));
             return document.RootElement.TryGetProperty("language", out var value) && value.ValueKind == JsonValueKind.String
-                ? Languages.FirstOrDefault(code => code.Equals(value.GetString(), StringComparison.OrdinalIgnoreCase))
+                ? Known(value.GetString())
                 : null;
         }
         catch (JsonException) { return null; }
@@ -44,11 +44,7 @@ public static class PackagerLanguage
 
     /// <summary>Saves languageCode (one of Languages) as the preference at path.</summary>
     public static void WritePreference(string path, string languageCode)
-    {
-        var code = Supported(languageCode);
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        File.WriteAllText(path, JsonSerializer.Serialize(new { language = code }));
-    }
+        => PackagerLocalState.ReplaceFile(path, JsonSerializer.Serialize(new { language = Supported(languageCode) }));
 
     /// <summary>Switches to languageCode, saves it and raises Changed when it differs.</summary>
     public static void Select(string languageCode)
@@ -62,8 +58,11 @@ public static class PackagerLanguage
     }
 
     private static string Supported(string languageCode)
-        => Languages.FirstOrDefault(code => code.Equals(languageCode, StringComparison.OrdinalIgnoreCase))
-            ?? throw new ArgumentException($"Unsupported UI language: {languageCode}");
+        => Known(languageCode) ?? throw new ArgumentException($"Unsupported UI language: {languageCode}");
+
+    /// <summary>The UI language code matching code in any case, or null.</summary>
+    private static string? Known(string? code)
+        => Languages.FirstOrDefault(language => language.Equals(code, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>The current language's wording of an English UI string; the English when none.</summary>
     public static string Text(string english)

@@ -3,14 +3,20 @@
  * directory, beside the executable when that folder is writable and under local application data
  * otherwise. The configuration (saved profiles, the UI language) lives under the user's
  * application data, and downloaded updates in a cache under local application data. The
- * user-data commands reset, import, migrate and clean up these folders.
+ * user-data commands reset, import, migrate and clean up these folders. The state files in them
+ * are written whole through ReplaceFile, as indented JSON.
  */
+using System.Text.Json;
+
 namespace MisaVex.Packager.Shared;
 
 /// <summary>Folders of the packager's local data and the maintenance operations on them.</summary>
 public static class PackagerLocalState
 {
     private static readonly Lazy<string> Data = new(ResolveDataDirectory);
+
+    /// <summary>The JSON of the state files (profiles, secrets, job records): web defaults, indented.</summary>
+    internal static JsonSerializerOptions Json { get; } = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
     /// <summary>
     /// The folder holding this user's local, machine-bound data (a fallback data directory, the
@@ -73,6 +79,21 @@ public static class PackagerLocalState
     public static void RemoveUpdateCache()
     {
         if (Directory.Exists(UpdateCacheDirectory)) Directory.Delete(UpdateCacheDirectory, true);
+    }
+
+    /// <summary>
+    /// Writes a whole file through a temporary one in the same folder moved into place, so a reader
+    /// never sees half a file; off Windows a userOnly file is created readable and writable by the
+    /// user only.
+    /// </summary>
+    internal static void ReplaceFile(string path, string text, bool userOnly = false)
+    {
+        var folder = Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!).FullName;
+        var temporary = Path.Combine(folder, $".{Path.GetFileName(path)}.{Guid.NewGuid():N}.tmp");
+        var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+        if (userOnly && !OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        using (var writer = new StreamWriter(temporary, options)) writer.Write(text);
+        File.Move(temporary, path, true);
     }
 
     private static string ResolveDataDirectory()

@@ -14,9 +14,7 @@ public sealed record PackagerProgressEvent(
     string Message,
     bool IsStructured,
     int? Percent = null,
-    string? SessionId = null,
-    int? ExitCode = null,
-    DateTimeOffset? Timestamp = null);
+    int? ExitCode = null);
 
 public static class PackagerProgressEventParser
 {
@@ -40,9 +38,7 @@ public static class PackagerProgressEventParser
                 String(root, PackagerProtocol.MessageField) ?? string.Empty,
                 true,
                 Int(root, PackagerProtocol.PercentField),
-                String(root, PackagerProtocol.SessionIdField),
-                Int(root, PackagerProtocol.ExitCodeField),
-                root.TryGetProperty(PackagerProtocol.TimestampField, out var time) && time.ValueKind == JsonValueKind.String && time.TryGetDateTimeOffset(out var at) ? at : null);
+                Int(root, PackagerProtocol.ExitCodeField));
         }
         catch (JsonException) { return plain; }
     }

@@ -1,7 +1,7 @@
 /*
  * The packager's line protocol: with --progress-format ndjson the CLI writes one JSON event per
- * line (schemaVersion, timestamp, type, phase, percent, message, sessionId, exitCode). These are
- * the names the progress writer and PackagerProgressEventParser agree on.
+ * line (schemaVersion, timestamp, type, phase, percent, message, sessionId, exitCode). The
+ * constants below name the fields of such a line that PackagerProgressEventParser reads.
  */
 namespace MisaVex.Packager.Shared;
 
@@ -14,11 +14,9 @@ public static class PackagerProtocol
     public const string MessageType = "message";
 
     public const string SchemaVersionField = "schemaVersion";
-    public const string TimestampField = "timestamp";
     public const string TypeField = "type";
     public const string PhaseField = "phase";
     public const string PercentField = "percent";
     public const string MessageField = "message";
-    public const string SessionIdField = "sessionId";
     public const string ExitCodeField = "exitCode";
 }

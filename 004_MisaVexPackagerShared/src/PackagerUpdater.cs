@@ -12,7 +12,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace MisaVex.Packager.Shared;
 
@@ -23,7 +22,6 @@ public sealed record PackagerUpdateCandidate(string Version, string Folder);
 public static class PackagerUpdater
 {
     private const string EntryAssembly = "misavex-packager-cli";
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     private sealed record SelectedBuild(string Version, string DownloadUrl, string Sha256);
 
@@ -57,7 +55,7 @@ public static class PackagerUpdater
             return null;
         }
         await PackagerBrowserLogin.EnsureSuccessAsync(response, ct);
-        var selected = await response.Content.ReadFromJsonAsync<SelectedBuild>(Json, ct);
+        var selected = await response.Content.ReadFromJsonAsync<SelectedBuild>(ct);
         if (selected is null || string.IsNullOrWhiteSpace(selected.Version) || selected.Sha256 is not { Length: 64 } expected
             || !expected.All(char.IsAsciiHexDigit) || !Uri.TryCreate(http.BaseAddress, selected.DownloadUrl, out var download)
             || download.Scheme is not ("http" or "https"))

@@ -23,10 +23,10 @@ namespace MisaVex.ProtectedContent.Core;
 
 public static class PdfPackage
 {
-    public const int HeaderBytes = 64;
-    public const int ChunkBytes = 64 * 1024;
-    public const int TagBytes = 16;
-    public const int KeyBytes = 32;
+    private const int HeaderBytes = 64;
+    private const int ChunkBytes = 64 * 1024;
+    private const int TagBytes = 16;
+    private const int KeyBytes = 32;
 
     /// <summary>The largest plaintext a package may hold (128 MiB).</summary>
     public const long MaximumPlaintextBytes = 128L * 1024 * 1024;
@@ -62,7 +62,7 @@ public static class PdfPackage
         for (var index = 0; index < chunks; index++)
         {
             ct.ThrowIfCancellationRequested();
-            var size = (int)Math.Min(ChunkBytes, length - (long)index * ChunkBytes);
+            var size = ChunkLength(length, index);
             plain.ReadExactly(buffer, 0, size);
             Nonce(header, index, nonce);
             aes.Encrypt(nonce, buffer.AsSpan(0, size), sealedChunk.AsSpan(0, size), tag, header);
@@ -105,7 +105,7 @@ public static class PdfPackage
         {
             for (var index = 0; index < chunks; index++)
             {
-                var size = (int)Math.Min(ChunkBytes, identity.PlaintextBytes - (long)index * ChunkBytes);
+                var size = ChunkLength(identity.PlaintextBytes, index);
                 cipher.ReadExactly(sealedChunk, 0, size + TagBytes);
                 Nonce(header, index, nonce);
                 aes.Decrypt(nonce, sealedChunk.AsSpan(0, size), sealedChunk.AsSpan(size, TagBytes),
@@ -128,6 +128,9 @@ public static class PdfPackage
     public static long CiphertextLength(long plaintextBytes) => HeaderBytes + plaintextBytes + ChunkCount(plaintextBytes) * (long)TagBytes;
 
     private static int ChunkCount(long plaintextBytes) => (int)Math.Max(1, (plaintextBytes + ChunkBytes - 1) / ChunkBytes);
+
+    /// <summary>The plaintext length of chunk index: a full chunk, or what is left for the last one.</summary>
+    private static int ChunkLength(long plaintextBytes, int index) => (int)Math.Min(ChunkBytes, plaintextBytes - (long)index * ChunkBytes);
 
     private static byte[] Signature(ProtectedPackageKind kind) => kind switch
     {

@@ -11,7 +11,7 @@ namespace MisaVex.ProtectedContent.Core;
 
 public static class StaticWebBundle
 {
-    public const string EntryPage = "index.html";
+    private const string EntryPage = "index.html";
 
     /// <summary>
     /// Returns the bundle positioned at its start; the caller disposes it.
@@ -43,12 +43,11 @@ public static class StaticWebBundle
                 {
                     ct.ThrowIfCancellationRequested();
                     archive.CreateEntryFromFile(file.Path, file.Name, CompressionLevel.Optimal);
-                    if (bundle.Length > PdfPackage.MaximumPlaintextBytes)
-                        throw new InvalidDataException("The web bundle exceeds the 128 MiB limit.");
+                    CheckSize();
                 }
             }
-            if (bundle.Length > PdfPackage.MaximumPlaintextBytes)
-                throw new InvalidDataException("The web bundle exceeds the 128 MiB limit.");
+            // Closing the archive wrote its central directory, which counts as well.
+            CheckSize();
             bundle.Position = 0;
             return bundle;
         }
@@ -56,6 +55,12 @@ public static class StaticWebBundle
         {
             bundle.Dispose();
             throw;
+        }
+
+        void CheckSize()
+        {
+            if (bundle.Length > PdfPackage.MaximumPlaintextBytes)
+                throw new InvalidDataException("The web bundle exceeds the 128 MiB limit.");
         }
     }
 }

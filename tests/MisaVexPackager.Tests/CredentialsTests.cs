@@ -11,16 +11,9 @@ using System.Text.RegularExpressions;
 namespace MisaVexPackager.Tests;
 
 [Collection("platform")]
-public sealed class CredentialsTests
+public sealed class CredentialsTests(PlatformServer server) : PlatformTest(server)
 {
-    private static readonly HttpClient Http = new();
-    private readonly Dictionary<string, string?> _environment;
-
-    public CredentialsTests(PlatformServer server)
-    {
-        Programs.Home = Paths.NewFolder();
-        _environment = new() { ["MISAVEX_PACKAGER_SERVER"] = server.Url };
-    }
+    private readonly Dictionary<string, string?> _environment = new() { ["MISAVEX_PACKAGER_SERVER"] = server.Url };
 
     [Fact]
     public void CliLoginSavesProfileThatTestsAndLogsOut()
@@ -45,27 +38,21 @@ public sealed class CredentialsTests
     }
 
     [Fact]
-    public void CliTestWithExplicitValuesReportsTheServersAnswer()
+    public void CliResolvesExplicitValuesAboveTheEnvironmentAndNamesWhatIsWrong()
     {
-        string[] explicitValues = ["credentials", "test", "--site_id", PlatformServer.SiteId.ToString(), "--access_key", PlatformServer.AccessKey];
-        var valid = Cli([.. explicitValues, "--packager_kms_token", PlatformServer.KmsToken]);
-        Assert.True(valid.ExitCode == 0, valid.Error);
-        Assert.Contains("credentials are valid", valid.Output);
+        var explicitValues = Cli("credentials", "test", "--site_id", PlatformServer.SiteId.ToString(),
+            "--access_key", PlatformServer.AccessKey, "--packager_kms_token", PlatformServer.KmsToken);
+        Assert.True(explicitValues.ExitCode == 0, explicitValues.Error);
+        Assert.Contains("credentials are valid", explicitValues.Output);
 
-        var refused = Cli([.. explicitValues, "--packager_kms_token", "wrong-secret"]);
-        Assert.Equal(1, refused.ExitCode);
-        Assert.Contains("MISAVEX returned HTTP 401: The Packager Access Key or KMS Token is not valid.", refused.Error);
-    }
-
-    [Fact]
-    public void CliResolvesTheEnvironmentBelowExplicitValuesAndNamesWhatIsWrong()
-    {
         _environment["MISAVEX_PACKAGER_SITE_ID"] = PlatformServer.SiteId.ToString();
         _environment["MISAVEX_PACKAGER_ACCESS_KEY"] = PlatformServer.AccessKey;
         _environment["MISAVEX_PACKAGER_KMS_TOKEN"] = PlatformServer.KmsToken;
         Assert.Equal(0, Cli("credentials", "test").ExitCode);
-        // An explicit value wins over the environment.
-        Assert.Contains("HTTP 401", Cli("credentials", "test", "--packager_kms_token", "wrong-secret").Error);
+        // An explicit value wins over the environment, and the server's refusal is reported.
+        var refused = Cli("credentials", "test", "--packager_kms_token", "wrong-secret");
+        Assert.Equal(1, refused.ExitCode);
+        Assert.Contains("MISAVEX returned HTTP 401: The Packager Access Key or KMS Token is not valid.", refused.Error);
         var malformed = Cli("credentials", "test", "--site_id", "not-a-uuid");
         Assert.Equal(1, malformed.ExitCode);
         Assert.Contains("The Site ID must be a UUID", malformed.Error);

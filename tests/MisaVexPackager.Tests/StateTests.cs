@@ -10,16 +10,8 @@ using MisaVex.Packager.Shared;
 namespace MisaVexPackager.Tests;
 
 [Collection("platform")]
-public sealed class StateTests
+public sealed class StateTests(PlatformServer server) : PlatformTest(server)
 {
-    private readonly PlatformServer _server;
-
-    public StateTests(PlatformServer server)
-    {
-        _server = server;
-        Programs.Home = Paths.NewFolder();
-    }
-
     private static string Configuration => Path.Combine(Programs.Home, ".config", "MISAVEX", "Packager");
     private static string UpdateCache => Path.Combine(Programs.Home, ".local", "share", "MISAVEX", "Packager", "Updates");
 
@@ -76,19 +68,10 @@ public sealed class StateTests
         Assert.True(Directory.Exists(Configuration));
     }
 
-    private Dictionary<string, string?> Credentials() => new()
-    {
-        ["MISAVEX_PACKAGER_SERVER"] = _server.Url,
-        ["MISAVEX_PACKAGER_SITE_ID"] = PlatformServer.SiteId.ToString(),
-        ["MISAVEX_PACKAGER_ACCESS_KEY"] = PlatformServer.AccessKey,
-        ["MISAVEX_PACKAGER_KMS_TOKEN"] = PlatformServer.KmsToken,
-    };
-
     [Fact]
     public void FailedSupervisedRunLeavesARedactedLogAndAJobRecord()
     {
-        var folder = Paths.NewFolder();
-        var result = Programs.Cli(["pdf-publish", "--input", folder], Credentials());
+        var result = Programs.Cli(["pdf-publish", "--input", _folder], Credentials(_server.Url));
         Assert.Equal(1, result.ExitCode);
         var logPath = Regex.Match(result.Error, @"Logs: (\S+)").Groups[1].Value;
         Assert.StartsWith(Path.Combine(AppContext.BaseDirectory, "Logs"), logPath);
@@ -96,7 +79,7 @@ public sealed class StateTests
         Assert.Contains("pdf-release.json", File.ReadAllText(logPath + ".worker.log"));
 
         var job = Assert.Single(new PackagerJobHistory().List(), j => j.LogPath == logPath);
-        Assert.Equal(("pdf-publish", folder, "Failed", 1, "pdf"), (job.Command, job.Output, job.Status, job.ExitCode, job.ContentKind));
+        Assert.Equal(("pdf-publish", _folder, "Failed", 1, "pdf"), (job.Command, job.Output, job.Status, job.ExitCode, job.ContentKind));
         Assert.False(string.IsNullOrEmpty(job.Phase));
         Assert.False(string.IsNullOrEmpty(job.Error));
         Assert.NotNull(job.FinishedAt);
@@ -110,9 +93,8 @@ public sealed class StateTests
     [Fact]
     public void RequestedLogPathAndNdjsonProgressAreHonoured()
     {
-        var folder = Paths.NewFolder();
         var logPath = Path.Combine(Paths.NewFolder(), "run.log");
-        var result = Programs.Cli(["pdf-publish", "--input", folder, "--progress-format", "ndjson", "--diagnostic-log", logPath], Credentials());
+        var result = Programs.Cli(["pdf-publish", "--input", _folder, "--progress-format", "ndjson", "--diagnostic-log", logPath], Credentials(_server.Url));
         Assert.Equal(1, result.ExitCode);
         Assert.Contains("Processing worker PID", File.ReadAllText(logPath));
         Assert.True(File.Exists(logPath + ".worker.log"));

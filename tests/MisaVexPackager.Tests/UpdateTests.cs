@@ -10,24 +10,20 @@ using System.Text;
 namespace MisaVexPackager.Tests;
 
 [Collection("platform")]
-public sealed class UpdateTests : IDisposable
+public sealed class UpdateTests : PlatformTest, IDisposable
 {
     private const string Running = "1.0.0-beta.20";
     private const string Selected = "1.0.0-beta.77";
-    private static readonly HttpClient Http = new();
-    private readonly PlatformServer _server;
     private readonly Dictionary<string, string?> _environment;
-    private readonly string _installed = Paths.NewFolder();
     private readonly string _platform = (OperatingSystem.IsWindows() ? "win" : OperatingSystem.IsMacOS() ? "osx" : "linux")
                                         + "-" + RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant();
 
-    public UpdateTests(PlatformServer server)
+    /// <summary>The installed copy is the CLI's files copied into the test's work folder.</summary>
+    public UpdateTests(PlatformServer server) : base(server)
     {
-        _server = server;
         _environment = new() { ["MISAVEX_PACKAGER_SERVER"] = server.Url };
-        Programs.Home = Paths.NewFolder();
         foreach (var file in Directory.EnumerateFiles(AppContext.BaseDirectory))
-            File.Copy(file, Path.Combine(_installed, Path.GetFileName(file)));
+            File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)));
     }
 
     [Fact]
@@ -70,7 +66,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     private ProgramResult Installed(params string[] args)
-        => Programs.Run(Path.Combine(_installed, "misavex-packager-cli.dll"), args, _environment, null);
+        => Programs.Run(Path.Combine(_folder, "misavex-packager-cli.dll"), args, _environment, null);
 
     /// <summary>A zip of the installed files whose CLI reports <see cref="Selected"/> as its version.</summary>
     private byte[] SelectedBuild()
@@ -78,7 +74,7 @@ public sealed class UpdateTests : IDisposable
         using var zip = new MemoryStream();
         using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
         {
-            foreach (var file in Directory.EnumerateFiles(_installed))
+            foreach (var file in Directory.EnumerateFiles(_folder))
             {
                 var bytes = File.ReadAllBytes(file);
                 if (Path.GetFileName(file) == "misavex-packager-cli.dll")
