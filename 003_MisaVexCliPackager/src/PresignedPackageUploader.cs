@@ -18,60 +18,48 @@ internal sealed class PresignedPackageUploader
 		CancellationToken cancellationToken,
 		Action<int, int, string> progress)
 	{
-		var files = R2PackageUploader.BuildFileList(root);
-		var uploaded = new UploadedPackageObject[files.Count];
 		var retry = new UploadRetryPolicy();
 		// Presigned URLs carry their own authorization, so no bearer or client headers are sent.
 		using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(45) };
-		var completed = 0;
-		await Parallel.ForEachAsync(
-			Enumerable.Range(0, files.Count),
-			new ParallelOptions { MaxDegreeOfParallelism = R2PackageUploader.NormalizeConcurrency(concurrency), CancellationToken = cancellationToken },
-			async (index, token) =>
+		return await R2PackageUploader.UploadEachAsync(root, concurrency, cancellationToken, progress, (file, path, sha256, token) =>
+		{
+			var urlRequest = new CreateObjectUploadUrlRequest(
+				file.RelativePath, R2PackageUploader.ContentType(file.RelativePath), file.ByteLength, sha256);
+			ObjectUploadUrl? target = null;
+			return retry.ExecuteAsync(async ct =>
 			{
-				var file = files[index];
-				var path = Path.Combine(root, file.RelativePath);
-				var sha256 = await R2PackageUploader.ComputeSha256Async(path, token);
-				var urlRequest = new CreateObjectUploadUrlRequest(
-					file.RelativePath, R2PackageUploader.ContentType(file.RelativePath), file.ByteLength, sha256);
-				ObjectUploadUrl? target = null;
-				var eTag = await retry.ExecuteAsync(async ct =>
+				// A URL with a minute or less left is replaced rather than risked on a long transfer.
+				if (target is null || target.ExpiresAt <= DateTimeOffset.UtcNow.AddMinutes(1))
 				{
-					// A URL with a minute or less left is replaced rather than risked on a long transfer.
-					if (target is null || target.ExpiresAt <= DateTimeOffset.UtcNow.AddMinutes(1))
+					target = await api.CreateObjectUploadUrlAsync(sessionId, urlRequest, ct);
+				}
+				await using var stream = File.OpenRead(path);
+				using var request = new HttpRequestMessage(new HttpMethod(target.Method), target.UploadUrl)
+				{
+					Content = new StreamContent(stream),
+				};
+				request.Content.Headers.ContentLength = file.ByteLength;
+				foreach (var (name, value) in target.Headers)
+				{
+					// Content-Type and the other content headers belong to the body.
+					if (!request.Headers.TryAddWithoutValidation(name, value))
 					{
-						target = await api.CreateObjectUploadUrlAsync(sessionId, urlRequest, ct);
+						request.Content.Headers.Remove(name);
+						request.Content.Headers.TryAddWithoutValidation(name, value);
 					}
-					await using var stream = File.OpenRead(path);
-					using var request = new HttpRequestMessage(new HttpMethod(target.Method), target.UploadUrl)
-					{
-						Content = new StreamContent(stream),
-					};
-					request.Content.Headers.ContentLength = file.ByteLength;
-					foreach (var (name, value) in target.Headers)
-					{
-						// Content-Type and the other content headers belong to the body.
-						if (!request.Headers.TryAddWithoutValidation(name, value))
-						{
-							request.Content.Headers.Remove(name);
-							request.Content.Headers.TryAddWithoutValidation(name, value);
-						}
-					}
-					using var response = await http.SendAsync(request, ct);
-					if (UploadRetryPolicy.IsTransientStatus(response.StatusCode))
-					{
-						throw new UploadHttpException(response.StatusCode, response.Headers.RetryAfter?.Delta);
-					}
-					if (!response.IsSuccessStatusCode)
-					{
-						throw new InvalidOperationException(
-							$"Object storage returned HTTP {(int)response.StatusCode} for {file.RelativePath}.");
-					}
-					return response.Headers.ETag?.Tag;
-				}, token);
-				uploaded[index] = file with { ETag = eTag, ChecksumSha256 = sha256 };
-				progress(Interlocked.Increment(ref completed), files.Count, file.RelativePath);
-			});
-		return uploaded;
+				}
+				using var response = await http.SendAsync(request, ct);
+				if (UploadRetryPolicy.IsTransientStatus(response.StatusCode))
+				{
+					throw new UploadHttpException(response.StatusCode, response.Headers.RetryAfter?.Delta);
+				}
+				if (!response.IsSuccessStatusCode)
+				{
+					throw new InvalidOperationException(
+						$"Object storage returned HTTP {(int)response.StatusCode} for {file.RelativePath}.");
+				}
+				return response.Headers.ETag?.Tag;
+			}, token);
+		});
 	}
 }

@@ -9,7 +9,6 @@
  * entries and is verified. The clear files are removed, the completion is recorded and the package
  * is uploaded unless upload is off. A failure after the session exists is reported to the server.
  */
-using System.Globalization;
 using MisaVex.CliPackager;
 using MisaVex.Packager.Shared;
 using MisaVex.ProtectedContent.Core;
@@ -90,7 +89,8 @@ internal partial class Program
         }
 
         Console.WriteLine($"Protected package verified and recorded: {outputRoot}");
-        return await UploadUnlessOffAsync(api, session.Id, outputRoot, arguments, upload, cancellationToken);
+        await UploadUnlessOffAsync(api, session.Id, outputRoot, arguments, upload, cancellationToken);
+        return 0;
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ internal partial class Program
         CliArguments arguments, CustomizedPackagingPlan plan, CancellationToken cancellationToken)
     {
         var probe = new MediaProbeRunner(arguments.Require("ffprobe"));
-        var ffmpeg = arguments.Optional("ffmpeg");
+        var encoder = arguments.Optional("ffmpeg") is { } ffmpeg ? new FfmpegEncodingRunner(ffmpeg, probe) : null;
         MediaInputPlan? encoded = null;
         string? temporaryDirectory = null;
         try
@@ -113,10 +113,8 @@ internal partial class Program
             IReadOnlyList<MediaVideoInput> videos;
             if (plan.SourceEncoding is { } encoding)
             {
-                var encoder = new FfmpegEncodingRunner(ffmpeg!, probe);
-                var version = await encoder.VersionAsync(cancellationToken);
-                CrashDiagnostics.Log?.Write("FFmpeg: " + version);
-                Console.WriteLine($"Using {version}.");
+                // The planner required --ffmpeg for a source.
+                RecordFfmpegVersion(await encoder!.VersionAsync(cancellationToken));
                 encoded = await encoder.EncodeAsync(plan.SourcePath!, encoding, cancellationToken);
                 temporaryDirectory = encoded.TemporaryDirectory;
                 audio = [new MediaAudioInput(plan.SourceAudioLabel, encoded.AudioPath, "audio", plan.SourceAudioLanguage),
@@ -135,18 +133,14 @@ internal partial class Program
             var converted = new List<MediaAudioInput>(audio.Count);
             foreach (var track in audio)
             {
-                if (string.IsNullOrWhiteSpace(ffmpeg) || (encoded is not null && track.Path == encoded.AudioPath) ||
+                if (encoder is null || (encoded is not null && track.Path == encoded.AudioPath) ||
                     (await probe.ProbeAsync(track.Path, cancellationToken)).AudioCodec == "aac")
                 {
                     converted.Add(track);
                     continue;
                 }
-                if (temporaryDirectory is null)
-                {
-                    temporaryDirectory = Path.Combine(Path.GetTempPath(), "misavex-clear-renditions-" + Guid.NewGuid().ToString("N"));
-                    MediaInputPlan.MarkTemporaryDirectory(temporaryDirectory);
-                }
-                converted.Add(track with { Path = await ConvertAudioToAacAsync(ffmpeg, track, temporaryDirectory,
+                temporaryDirectory ??= FfmpegEncodingRunner.CreateTemporaryDirectory();
+                converted.Add(track with { Path = await encoder.ConvertAudioToAacAsync(track, temporaryDirectory,
                     plan.SourceEncoding?.AudioBitrateKbps ?? 128, cancellationToken) });
             }
 
@@ -161,23 +155,5 @@ internal partial class Program
                 new MediaInputPlan(string.Empty, [], temporaryDirectory).Cleanup();
             throw;
         }
-    }
-
-    /// <summary>
-    /// Converts the first audio stream of one file to stereo AAC in the temporary folder, named
-    /// after the track's output folder, and returns the new path.
-    /// </summary>
-    private static async Task<string> ConvertAudioToAacAsync(
-        string ffmpeg, MediaAudioInput track, string temporaryDirectory, int bitrateKbps, CancellationToken cancellationToken)
-    {
-        var output = Path.Combine(temporaryDirectory, track.OutputName + ".m4a");
-        CliProgress.Phase("encoding", 15, $"Converting {track.Label} to AAC with FFmpeg...");
-        var result = await ProcessRunner.RunAsync(ffmpeg,
-            ["-nostdin", "-hide_banner", "-y", "-v", "error", "-i", track.Path, "-map", "0:a:0", "-vn", "-sn", "-dn",
-             "-c:a", "aac", "-b:a", bitrateKbps.ToString(CultureInfo.InvariantCulture) + "k", "-ac", "2", output],
-            cancellationToken);
-        if (result.ExitCode != 0)
-            throw new InvalidOperationException($"FFmpeg could not convert {Path.GetFileName(track.Path)} to AAC: {result.StandardError.Trim()}");
-        return output;
     }
 }

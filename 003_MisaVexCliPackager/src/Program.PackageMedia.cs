@@ -71,11 +71,7 @@ internal partial class Program
             EnsureEmptyOutput(outputRoot);
             shakaVersion = await shaka.VersionAsync(cancellationToken);
             CliProgress.Phase("analyzing", 10, "Analyzing the media inputs...");
-            plan = await CreateMediaInputPlanAsync(arguments, session, cancellationToken, version =>
-            {
-                CrashDiagnostics.Log?.Write("FFmpeg: " + version);
-                Console.WriteLine($"Using {version}.");
-            });
+            plan = await CreateMediaInputPlanAsync(arguments, session, cancellationToken, RecordFfmpegVersion);
             PackagingRenditionCatalog.ValidatePlan(plan);
 
             var settings = new OutputPackagingSettings(session.EncodingConfiguration?.SegmentDuration ?? 6);
@@ -94,7 +90,8 @@ internal partial class Program
         Console.WriteLine($"Protected package verified and recorded: {outputRoot}");
         // Upload runs after completion, so an upload failure leaves a completed package that the
         // upload command can publish later.
-        return await UploadUnlessOffAsync(api, session.Id, outputRoot, arguments, ResolveUploadEnabled(arguments), cancellationToken);
+        await UploadUnlessOffAsync(api, session.Id, outputRoot, arguments, ResolveUploadEnabled(arguments), cancellationToken);
+        return 0;
     }
 
     /// <summary>
@@ -153,9 +150,8 @@ internal partial class Program
 
     /// <summary>
     /// Uploads the recorded package when upload is on, or says where it stays when it is off.
-    /// Returns 0.
     /// </summary>
-    private static async Task<int> UploadUnlessOffAsync(
+    private static async Task UploadUnlessOffAsync(
         PackagingApiClient api, Guid sessionId, string outputRoot, CliArguments arguments, bool upload,
         CancellationToken cancellationToken)
     {
@@ -168,7 +164,6 @@ internal partial class Program
         {
             Console.WriteLine("Upload is off; the protected package stays in the output folder. Publish it later with the upload command.");
         }
-        return 0;
     }
 
     /// <summary>
@@ -251,7 +246,7 @@ internal partial class Program
         {
             streams.Add(new ShakaStream(audio.Path, "audio", audio.OutputName,
                 output.EncryptAudio ? PackagingKeyCatalog.Select(keys, "audio").TrackType : null,
-                audio.Language, audio.Label, audio.Bandwidth, !output.EncryptAudio));
+                audio.Language, audio.Label, audio.Bandwidth));
         }
         foreach (var video in plan.VideoInputs)
         {
@@ -276,6 +271,13 @@ internal partial class Program
             dash ? settings.MpdFileName : null, hls ? settings.M3u8FileName : null,
             settings.SegmentDuration, settings.FragmentDuration, settings.ClearLead,
             settings.IncludePsshInStream, settings.SingleFile);
+    }
+
+    /// <summary>Shows the FFmpeg version line and keeps it in the diagnostic log.</summary>
+    private static void RecordFfmpegVersion(string version)
+    {
+        CrashDiagnostics.Log?.Write("FFmpeg: " + version);
+        Console.WriteLine($"Using {version}.");
     }
 
     private static string OperatingSystemDescription() =>

@@ -170,8 +170,8 @@ internal partial class Program
                     return 1;
                 }
             }
-            // Diagnostics are initialized for every other command, and in a supervised worker, except
-            // version and the help spellings, which stay free of diagnostic files.
+            // Diagnostics are initialized for every other command, worker runs too, except version and the
+            // help spellings, which stay free of diagnostic files.
             var isDiagnosticsSupervisor = firstArgument is not ("version" or "help" or "--help" or "-h");
             if (isDiagnosticsSupervisor)
                 CrashDiagnostics.Initialize(args);

@@ -4,7 +4,8 @@
  * SHA-256 in user metadata. An object already stored with the same byte length and SHA-256
  * metadata is skipped. Every call goes through the upload retry policy and an upload storage
  * session, which renews the grant before it expires or after a transient failure. The uploaded
- * inventory is returned in the order of the local file list.
+ * inventory is returned in the order of the local file list. The file list, the per-file parallel
+ * loop and the media types also serve the presigned uploader.
  */
 using System.Net;
 using System.Security.Cryptography;
@@ -56,13 +57,56 @@ internal sealed class R2PackageUploader
 		Action<int, int, string> progress,
 		Func<CancellationToken, Task<UploadGrant>> refreshGrant)
 	{
-		var files = BuildFileList(root);
-		var uploaded = new UploadedPackageObject[files.Count];
 		var retry = new UploadRetryPolicy();
 		using var storage = new UploadStorageSession(grant, refreshGrant);
 		var prefix = grant.ObjectPrefix.Trim('/');
-		var completed = 0;
 		var skipped = 0;
+		var uploaded = await UploadEachAsync(root, concurrency, cancellationToken, progress, async (file, path, sha256, token) =>
+		{
+			var key = prefix.Length == 0 ? file.RelativePath : prefix + "/" + file.RelativePath;
+			var stored = await retry.ExecuteAsync(
+				ct => storage.ExecuteAsync((client, t) => FindStoredAsync(client, grant.BucketName, key, t), ct), token);
+			if (stored is not null && stored.ContentLength == file.ByteLength && stored.Metadata[Sha256Metadata] == sha256)
+			{
+				Interlocked.Increment(ref skipped);
+				return stored.ETag;
+			}
+			var response = await retry.ExecuteAsync(ct => storage.ExecuteAsync((client, t) =>
+			{
+				var request = new PutObjectRequest
+				{
+					BucketName = grant.BucketName,
+					Key = key,
+					FilePath = path,
+					ContentType = ContentType(file.RelativePath),
+				};
+				request.Metadata[Sha256Metadata] = sha256;
+				return client.PutObjectAsync(request, t);
+			}, ct), token);
+			return response.ETag;
+		});
+		if (skipped > 0)
+		{
+			Console.WriteLine($"Skipped {skipped:N0} objects already uploaded with matching byte length and SHA-256.");
+		}
+		return uploaded;
+	}
+
+	/// <summary>
+	/// Runs upload for every local file, at most concurrency at a time, with its full path and
+	/// SHA-256, and reports each finished file. Returns the inventory in the order of the local
+	/// file list, with the ETag each upload returned and the checksum.
+	/// </summary>
+	internal static async Task<IReadOnlyList<UploadedPackageObject>> UploadEachAsync(
+		string root,
+		int concurrency,
+		CancellationToken cancellationToken,
+		Action<int, int, string> progress,
+		Func<UploadedPackageObject, string, string, CancellationToken, Task<string?>> upload)
+	{
+		var files = BuildFileList(root);
+		var uploaded = new UploadedPackageObject[files.Count];
+		var completed = 0;
 		await Parallel.ForEachAsync(
 			Enumerable.Range(0, files.Count),
 			new ParallelOptions { MaxDegreeOfParallelism = NormalizeConcurrency(concurrency), CancellationToken = cancellationToken },
@@ -70,39 +114,10 @@ internal sealed class R2PackageUploader
 			{
 				var file = files[index];
 				var path = Path.Combine(root, file.RelativePath);
-				var key = prefix.Length == 0 ? file.RelativePath : prefix + "/" + file.RelativePath;
 				var sha256 = await ComputeSha256Async(path, token);
-				var stored = await retry.ExecuteAsync(
-					ct => storage.ExecuteAsync((client, t) => FindStoredAsync(client, grant.BucketName, key, t), ct), token);
-				string? eTag;
-				if (stored is not null && stored.ContentLength == file.ByteLength && stored.Metadata[Sha256Metadata] == sha256)
-				{
-					eTag = stored.ETag;
-					Interlocked.Increment(ref skipped);
-				}
-				else
-				{
-					var response = await retry.ExecuteAsync(ct => storage.ExecuteAsync((client, t) =>
-					{
-						var request = new PutObjectRequest
-						{
-							BucketName = grant.BucketName,
-							Key = key,
-							FilePath = path,
-							ContentType = ContentType(file.RelativePath),
-						};
-						request.Metadata[Sha256Metadata] = sha256;
-						return client.PutObjectAsync(request, t);
-					}, ct), token);
-					eTag = response.ETag;
-				}
-				uploaded[index] = file with { ETag = eTag, ChecksumSha256 = sha256 };
+				uploaded[index] = file with { ETag = await upload(file, path, sha256, token), ChecksumSha256 = sha256 };
 				progress(Interlocked.Increment(ref completed), files.Count, file.RelativePath);
 			});
-		if (skipped > 0)
-		{
-			Console.WriteLine($"Skipped {skipped:N0} objects already uploaded with matching byte length and SHA-256.");
-		}
 		return uploaded;
 	}
 
@@ -120,7 +135,7 @@ internal sealed class R2PackageUploader
 	}
 
 	/// <summary>Lowercase hexadecimal SHA-256 of a file.</summary>
-	internal static async Task<string> ComputeSha256Async(string path, CancellationToken token)
+	private static async Task<string> ComputeSha256Async(string path, CancellationToken token)
 	{
 		await using var stream = File.OpenRead(path);
 		return Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, token));

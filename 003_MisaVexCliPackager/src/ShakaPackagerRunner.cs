@@ -33,15 +33,8 @@ public sealed class ShakaPackagerRunner(string executablePath)
     /// <summary>
     /// Returns the first line Shaka prints for --version, such as "packager version v3.4.2-...".
     /// </summary>
-    public async Task<string> VersionAsync(CancellationToken cancellationToken)
-    {
-        var result = await ProcessRunner.RunAsync(executablePath, ["--version"], cancellationToken,
-            timeout: TimeSpan.FromMinutes(1));
-        if (result.ExitCode != 0)
-            throw new InvalidOperationException($"Shaka Packager --version exited with code {result.ExitCode}: {Diagnostic(result)}");
-        return result.StandardOutput.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
-            .Select(line => line.Trim()).FirstOrDefault(line => line.Length > 0) ?? "unknown";
-    }
+    public Task<string> VersionAsync(CancellationToken cancellationToken) =>
+        ProcessRunner.VersionAsync(executablePath, ["--version"], "Shaka Packager --version", cancellationToken);
 
     /// <summary>
     /// Prints the streams of one media file as Shaka describes them (--dump_stream_info).
@@ -54,14 +47,14 @@ public sealed class ShakaPackagerRunner(string executablePath)
             ["in=" + DescriptorValue(Path.GetFullPath(inputPath)), "--dump_stream_info"], cancellationToken,
             keepFullOutput: true);
         if (result.ExitCode != 0)
-            throw new InvalidOperationException($"Shaka Packager could not inspect {Path.GetFileName(inputPath)}: {Diagnostic(result)}");
+            throw new InvalidOperationException($"Shaka Packager could not inspect {Path.GetFileName(inputPath)}: {result.Diagnostic}");
         return result.StandardOutput.TrimEnd();
     }
 
     /// <summary>
-    /// Packages every stream of the request into its output directory, which must exist. Throws
-    /// InvalidDataException for a request Shaka cannot honour and InvalidOperationException when
-    /// Shaka fails.
+    /// Packages every stream of the request into its output directory, creating it and the stream
+    /// folders. Throws InvalidDataException for a request Shaka cannot honour and
+    /// InvalidOperationException when Shaka fails.
     /// </summary>
     public async Task PackageAsync(ShakaPackagingRequest request, CancellationToken cancellationToken)
     {
@@ -76,7 +69,7 @@ public sealed class ShakaPackagerRunner(string executablePath)
             workingDirectory: request.OutputDirectory,
             standardErrorLine: line => CrashDiagnostics.Log?.Write("Shaka Packager: " + SensitiveTextRedactor.Redact(line)));
         if (result.ExitCode != 0)
-            throw new InvalidOperationException($"Shaka Packager exited with code {result.ExitCode}: {Diagnostic(result)}");
+            throw new InvalidOperationException($"Shaka Packager exited with code {result.ExitCode}: {result.Diagnostic}");
         if (request.HlsMasterPlaylistFileName is not null)
             ApplyFairPlayKeyUris(request);
     }
@@ -97,22 +90,8 @@ public sealed class ShakaPackagerRunner(string executablePath)
             .ToArray();
         if (systems.Contains("FairPlay") && scheme != CbcsScheme)
             throw new InvalidDataException("FairPlay outputs must use the cbcs protection scheme.");
-        if (request.MpdFileName is null && request.HlsMasterPlaylistFileName is null)
-            throw new InvalidDataException("A packaged output needs a DASH manifest, an HLS master playlist, or both.");
-        if (request.Streams.Count == 0)
-            throw new InvalidDataException("Shaka Packager needs at least one stream.");
-        var labels = request.Keys.Select(key => key.Label).ToHashSet(StringComparer.Ordinal);
-        if (labels.Count != request.Keys.Count)
-            throw new InvalidDataException("Every Shaka Packager key needs its own label.");
 
-        var arguments = new List<string>();
-        foreach (var stream in request.Streams)
-        {
-            if (stream.DrmLabel is not null && !labels.Contains(stream.DrmLabel))
-                throw new InvalidDataException($"No content key carries the label {stream.DrmLabel}.");
-            arguments.Add(StreamDescriptor(stream, request));
-        }
-
+        var arguments = request.Streams.Select(stream => StreamDescriptor(stream, request)).ToList();
         arguments.Add("--enable_raw_key_encryption");
         arguments.Add("--keys");
         arguments.Add(string.Join(',', request.Keys.Select(KeyInfo)));
@@ -162,7 +141,7 @@ public sealed class ShakaPackagerRunner(string executablePath)
     /// </summary>
     private static string StreamDescriptor(ShakaStream stream, ShakaPackagingRequest request)
     {
-        var folder = stream.OutputFolder.Replace('\\', '/').Trim('/');
+        var folder = stream.OutputFolder;
         var fields = new List<string>
         {
             "in=" + DescriptorValue(stream.InputPath),
@@ -181,7 +160,7 @@ public sealed class ShakaPackagerRunner(string executablePath)
             fields.Add("init_segment=" + DescriptorValue(folder + "/init.mp4"));
             fields.Add("segment_template=" + DescriptorValue(folder + "/$Number$.m4s"));
         }
-        if (stream.SkipEncryption || stream.DrmLabel is null)
+        if (stream.DrmLabel is null)
             fields.Add("skip_encryption=1");
         else
             fields.Add("drm_label=" + DescriptorValue(stream.DrmLabel));
@@ -201,8 +180,6 @@ public sealed class ShakaPackagerRunner(string executablePath)
 
     private static string KeyInfo(ShakaRawKey key)
     {
-        if (key.KeyId.Length != 16 || key.Key.Length != 16 || key.Iv is { Length: not 16 })
-            throw new InvalidDataException($"The content key {key.Label} must hold a 16-byte key ID, key and IV.");
         var info = $"label={DescriptorValue(key.Label)}:key_id={Hex(key.KeyId)}:key={Hex(key.Key)}";
         return key.Iv is null ? info : info + ":iv=" + Hex(key.Iv);
     }
@@ -217,7 +194,7 @@ public sealed class ShakaPackagerRunner(string executablePath)
         {
             var uri = request.Keys.FirstOrDefault(key => key.Label == stream.DrmLabel)?.FairPlayKeyUri;
             var playlist = Path.Combine(request.OutputDirectory, stream.OutputFolder, MediaPlaylistName);
-            if (uri is null || stream.SkipEncryption || !File.Exists(playlist))
+            if (uri is null || !File.Exists(playlist))
                 continue;
             var text = File.ReadAllText(playlist);
             var newline = text.Contains("\r\n", StringComparison.Ordinal) ? "\r\n" : "\n";
@@ -252,11 +229,4 @@ public sealed class ShakaPackagerRunner(string executablePath)
     private static string Hex(byte[] value) => Convert.ToHexString(value).ToLowerInvariant();
 
     private static string Number(double value) => value.ToString("0.###", CultureInfo.InvariantCulture);
-
-    private static string Diagnostic(ProcessResult result)
-    {
-        var text = string.IsNullOrWhiteSpace(result.StandardError) ? result.StandardOutput : result.StandardError;
-        text = text.Trim();
-        return text.Length == 0 ? "No diagnostic output." : text.Length > 1500 ? text[^1500..] : text;
-    }
 }

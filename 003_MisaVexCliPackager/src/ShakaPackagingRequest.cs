@@ -20,7 +20,6 @@ public sealed record ShakaStream(
     string? Language = null,
     string? Label = null,
     long? Bandwidth = null,
-    bool SkipEncryption = false,
     string? Format = null);
 
 /// <summary>

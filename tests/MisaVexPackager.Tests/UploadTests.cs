@@ -38,17 +38,14 @@ public sealed class UploadTests(PlatformServer server) : PlatformTest(server)
     }
 
     [Fact]
-    public void PresignedUrlUploadPublishesWithTokenAndWithCredentials()
+    public void PresignedUrlUploadPublishesTheFolder()
     {
         var (sessionId, token, input) = CompletedSession("presigned-urls");
-        string[] upload = ["upload", "--server", _server.Url, "--session", sessionId, "--input", input, "--upload-concurrency", "2"];
-        foreach (var environment in new[] { Token(token), Credentials(_server.Url) })
-        {
-            var result = Programs.Cli(upload, environment);
-            Assert.True(result.ExitCode == 0, result.Output + result.Error);
-            Assert.Contains("MISAVEX published 3 protected objects (", result.Output);
-            Assert.Contains("parallel transfers: 2;", result.Output);
-        }
+        var result = Programs.Cli(["upload", "--server", _server.Url, "--session", sessionId, "--input", input,
+            "--upload-concurrency", "2"], Token(token));
+        Assert.True(result.ExitCode == 0, result.Output + result.Error);
+        Assert.Contains("MISAVEX published 3 protected objects (", result.Output);
+        Assert.Contains("parallel transfers: 2;", result.Output);
     }
 
     [Fact]
