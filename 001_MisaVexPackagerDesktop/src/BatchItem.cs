@@ -299,15 +299,13 @@ public sealed partial class BatchItem : INotifyPropertyChanged
         ContentIdGenerated = true;
     }
 
-    /// <summary>Records the server's answer, unless the identity changed since it was asked.</summary>
-    public bool ApplyAvailability(int revision, bool contentIdAvailable, bool titleAvailable)
+    /// <summary>Records the server's answer for the current Title and Content ID.</summary>
+    public void ApplyAvailability(bool contentIdAvailable, bool titleAvailable)
     {
-        if (revision != IdentityRevision) return false;
         _contentIdTaken = !contentIdAvailable;
         _titleTaken = !titleAvailable;
-        CheckedRevision = revision;
+        CheckedRevision = IdentityRevision;
         RaiseIdentityErrors();
-        return true;
     }
 
     /// <summary>Forgets the server's answer, as after a change of profile or server.</summary>

@@ -52,7 +52,6 @@ public sealed partial class MainWindow : Window
         CancelIdentityChecks();
         SetRunning(true);
         _cancelRequested = false;
-        _batchStorageId = _currentPdf && Guid.TryParse(PdfStorageId.Text, out var storage) && PublishPdf.IsChecked == true ? storage : null;
         _diagnosticPath = PackagerDiagnosticLog.NewPath();
         _desktopDiagnostic = new PackagerDiagnosticLog(_diagnosticPath, Program.ReleaseVersion);
         _batchTotal = queue.Count;
@@ -126,7 +125,6 @@ public sealed partial class MainWindow : Window
         var arguments = BuildArguments(item).ToList();
         arguments.AddRange(["--diagnostic-log", $"{_diagnosticPath}.{number}.cli.log"]);
         _lastCliError = null;
-        _currentUploadSeen = false;
         using var process = CreateCliProcess(CliPath(), arguments);
         var userCancelled = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         var responded = _cliResponded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -264,17 +262,13 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// The command template filled in for one item: its Content ID, title, source and output
     /// folder, and {app} as the app's folder, with the template's paths written the platform's
-    /// way; then the item's original audio, added tracks and the batch's storage connection.
+    /// way; then the item's original audio and added tracks.
     /// </summary>
     private IEnumerable<string> BuildArguments(BatchItem item)
     {
-        var app = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        foreach (var token in TemplateTokens(_commandTemplate))
+        foreach (var token in TemplateTokens())
         {
-            var value = token.Contains("{app}", StringComparison.Ordinal)
-                ? token.Replace('\\', Path.DirectorySeparatorChar).Replace("{app}", app, StringComparison.Ordinal)
-                : token;
-            yield return value
+            yield return token
                 .Replace("{content_id}", item.ContentId.Trim(), StringComparison.Ordinal)
                 .Replace("{title}", item.Title.Trim(), StringComparison.Ordinal)
                 .Replace("{input}", item.SourcePath, StringComparison.Ordinal)
@@ -297,15 +291,22 @@ public sealed partial class MainWindow : Window
             yield return "--subtitle";
             yield return $"{subtitle.Path}:name={subtitle.Name}:lang={subtitle.Language}";
         }
-        if (_batchStorageId is { } storage)
-        {
-            yield return "--storage_connection_id";
-            yield return storage.ToString("D");
-        }
+    }
+
+    /// <summary>
+    /// The command template's tokens with {app} as the app's folder, whose paths are written the
+    /// platform's way.
+    /// </summary>
+    private IEnumerable<string> TemplateTokens()
+    {
+        var app = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+        return Split(_commandTemplate).Select(token => token.Contains("{app}", StringComparison.Ordinal)
+            ? token.Replace('\\', Path.DirectorySeparatorChar).Replace("{app}", app, StringComparison.Ordinal)
+            : token);
     }
 
     /// <summary>Splits the template at white space outside double quotes; the quotes are dropped.</summary>
-    private static IEnumerable<string> TemplateTokens(string template)
+    private static IEnumerable<string> Split(string template)
     {
         var token = new StringBuilder();
         var quoted = false;
@@ -335,11 +336,9 @@ public sealed partial class MainWindow : Window
     /// <summary>The value the template gives an option, with {app} filled in.</summary>
     private string? TemplateValue(string option)
     {
-        var tokens = TemplateTokens(_commandTemplate).ToArray();
+        var tokens = TemplateTokens().ToArray();
         var index = Array.IndexOf(tokens, option);
-        return index < 0 || index + 1 >= tokens.Length ? null
-            : tokens[index + 1].Replace('\\', Path.DirectorySeparatorChar)
-                .Replace("{app}", Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory), StringComparison.Ordinal);
+        return index < 0 || index + 1 >= tokens.Length ? null : tokens[index + 1];
     }
 
     /// <summary>Each item's folder under the output root, named after its Content ID; completed items keep theirs.</summary>
@@ -353,8 +352,8 @@ public sealed partial class MainWindow : Window
                 continue;
             }
             string folder;
-            try { folder = ContentIdentifier.FromName(item.ContentId); }
-            catch (ArgumentException) { folder = ContentIdentifier.FromName(Path.GetFileNameWithoutExtension(item.SourcePath) + "-" + (_items.IndexOf(item) + 1)); }
+            try { folder = NormalizeContentId(item.ContentId); }
+            catch (ArgumentException) { folder = NormalizeContentId(Path.GetFileNameWithoutExtension(item.SourcePath) + "-" + (_items.IndexOf(item) + 1)); }
             item.OutputFolder = Path.Combine(_outputRoot, folder);
         }
     }
@@ -519,8 +518,7 @@ public sealed partial class MainWindow : Window
         using (var answer = JsonDocument.Parse(output))
         {
             var root = answer.RootElement;
-            item.ApplyAvailability(revision,
-                root.GetProperty("contentIdAvailable").GetBoolean(), root.GetProperty("titleAvailable").GetBoolean());
+            item.ApplyAvailability(root.GetProperty("contentIdAvailable").GetBoolean(), root.GetProperty("titleAvailable").GetBoolean());
             if (root.TryGetProperty("mediaType", out var mediaType) && mediaType.GetString() == "audio" && !item.IsAudioOnly)
                 UseDetectedAudioOnly(item, beforeRun);
         }
@@ -652,10 +650,8 @@ internal sealed record JobHistoryRow(PackagerJob Job)
             {
                 if (!File.Exists(receipt)) return false;
                 using var document = JsonDocument.Parse(File.ReadAllText(receipt));
-                return document.RootElement.EnumerateObject()
-                    .Any(property => property.Name.Equals("status", StringComparison.OrdinalIgnoreCase)
-                                  && property.Value.ValueKind == JsonValueKind.String
-                                  && property.Value.GetString() == "encrypted");
+                return document.RootElement.TryGetProperty("status", out var status)
+                    && status.ValueKind == JsonValueKind.String && status.GetString() == "encrypted";
             }
             catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
             {

@@ -263,12 +263,9 @@ public sealed partial class MainWindow : Window
         _identityChecks.Clear();
     }
 
-    /// <summary>The CLI beside the app: the native launcher when present, else its .dll.</summary>
+    /// <summary>The CLI beside the app.</summary>
     private static string CliPath()
-    {
-        var launcher = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "misavex-packager-cli.exe" : "misavex-packager-cli");
-        return File.Exists(launcher) ? launcher : Path.Combine(AppContext.BaseDirectory, "misavex-packager-cli.dll");
-    }
+        => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "misavex-packager-cli.exe" : "misavex-packager-cli");
 
     /// <summary>
     /// A CLI process, not yet started, with all three standard streams redirected: the batch
@@ -276,7 +273,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private static Process CreateCliProcess(string exe, IReadOnlyList<string> args)
     {
-        var start = new ProcessStartInfo
+        var start = new ProcessStartInfo(exe, args)
         {
             UseShellExecute = false,
             CreateNoWindow = true,
@@ -288,18 +285,6 @@ public sealed partial class MainWindow : Window
             StandardErrorEncoding = Encoding.UTF8,
             WorkingDirectory = AppContext.BaseDirectory
         };
-        // A framework-dependent .dll runs under the dotnet host that runs this app.
-        if (exe.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
-        {
-            start.FileName = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
-            start.ArgumentList.Add(exe);
-        }
-        else
-        {
-            start.FileName = exe;
-        }
-        foreach (var argument in args)
-            start.ArgumentList.Add(argument);
         return new Process { StartInfo = start };
     }
 
@@ -330,25 +315,21 @@ public sealed partial class MainWindow : Window
         if (process.ExitCode == 0)
             return (0, standardOutput.Trim());
         _desktopDiagnostic?.Write($"CLI {args.FirstOrDefault()} exited {process.ExitCode}: {standardError.Trim()}");
-        return (process.ExitCode, CliErrorText(standardError, standardOutput, process.ExitCode));
+        return (process.ExitCode, CliErrorText(standardError, process.ExitCode));
     }
 
-    /// <summary>The last error event's message, else the plain error text, else the exit code.</summary>
-    private static string CliErrorText(string standardError, string standardOutput, int exitCode)
+    /// <summary>
+    /// The CLI writes its errors to its error stream: the last error event's message, else the
+    /// plain error text, else the exit code.
+    /// </summary>
+    private static string CliErrorText(string standardError, int exitCode)
     {
-        var lines = standardError.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var events = lines.Select(PackagerProgressEventParser.Parse).ToArray();
+        var events = standardError.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(PackagerProgressEventParser.Parse).ToArray();
         if (events.LastOrDefault(e => e.IsStructured && e.Type == "error-message" && e.Message.Length > 0) is { } structured)
             return PackagerDiagnosticLog.Summary(structured.Message);
         var plain = string.Join(' ', events.Where(e => !e.IsStructured).Select(e => e.Message));
-        if (plain.Length > 0)
-            return PackagerDiagnosticLog.Summary(plain);
-        var failed = standardOutput.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(PackagerProgressEventParser.Parse)
-            .LastOrDefault(e => e.IsStructured ? e.Type is "error-message" : e.Message.Length > 0);
-        return failed is not null
-            ? PackagerDiagnosticLog.Summary(failed.Message)
-            : $"The MISAVEX CLI stopped with exit code {exitCode}.";
+        return plain.Length > 0 ? PackagerDiagnosticLog.Summary(plain) : $"The MISAVEX CLI stopped with exit code {exitCode}.";
     }
 
     /// <summary>
@@ -378,7 +359,6 @@ public sealed partial class MainWindow : Window
             var tokenLabel = PackagerLanguage.Text(_hideTokenTimer.IsEnabled ? "Hide token" : "Show token");
             ToolTip.SetTip(RevealKmsToken, tokenLabel);
             AutomationProperties.SetName(RevealKmsToken, tokenLabel);
-            UpdateIdentitySummary();
         });
     }
 }

@@ -172,16 +172,7 @@ public static class PackagerUiLanguage
                 .OfType<AvaloniaObject>().ToArray();
         foreach (var target in alive)
             foreach (var property in Properties(target))
-                if (Texts.TryGetValue(target, out var shown) && shown.TryGetValue(property, out var last)
-                    && Equals(target.GetValue(property), last.Text))
-                {
-                    var text = Text(last.English);
-                    shown[property] = last with { Text = text };
-                    if (text == last.Text) continue;
-                    _writing = true;
-                    try { target.SetValue(property, text); }
-                    finally { _writing = false; }
-                }
+                Apply(target, property);
         // Children added since the first walk (for example, rebuilt panels) are picked up too.
         foreach (var window in alive.OfType<Window>()) Walk(window);
     }

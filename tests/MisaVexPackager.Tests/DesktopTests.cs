@@ -24,7 +24,7 @@ public static class DesktopTestApp
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions())
-        .AfterSetup(_ => QueuedPicker.Register());
+        .With<IStorageProviderFactory>(new QueuedPicker());
 }
 
 /// <summary>
@@ -34,17 +34,6 @@ public static class DesktopTestApp
 public sealed class QueuedPicker : IStorageProviderFactory
 {
     public static readonly Queue<string[]> Picks = new();
-
-    /// <summary>Registers the picker the way a platform registers its own (the locator is internal).</summary>
-    public static void Register()
-    {
-        const System.Reflection.BindingFlags any = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
-        var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable", any | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
-        var binding = locator.GetType().GetMethod("Bind", any | System.Reflection.BindingFlags.Instance)!
-            .MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
-        binding.GetType().GetMethods(any | System.Reflection.BindingFlags.Instance).First(method => method.Name == "ToConstant")
-            .MakeGenericMethod(typeof(QueuedPicker)).Invoke(binding, [new QueuedPicker()]);
-    }
 
     public IStorageProvider CreateProvider(TopLevel topLevel) => Proxy<IStorageProvider>((method, _) => method.Name switch
     {
