@@ -8,32 +8,21 @@ environment's own Site ID, client id and secret.
 """
 import secrets
 import uuid
-from datetime import datetime, timedelta, timezone
+from datetime import timedelta
 
 from flask import jsonify, request
 
-from state import problem
+from state import problem, timestamp, utc_now
 
 SIGN_IN_LIFETIME = timedelta(minutes=10)
 CREDENTIAL_LIFETIME = timedelta(days=30)
 
 
-def _now():
-    return datetime.now(timezone.utc)
-
-
 def register(app, state):
     @app.post("/api/v1/local-packaging-credentials/validate")
     def validate_credentials():
-        if not state.client_ok():
-            return problem(401, "The Packager Access Key or KMS Token is not valid.")
-        body = request.get_json(silent=True) or {}
-        try:
-            site_id = str(uuid.UUID(str(body.get("siteId"))))
-        except ValueError:
-            return problem(400, "siteId must be a UUID.")
-        if site_id != state.site_id:
-            return problem(403, f"These credentials do not belong to Site ID {site_id}.")
+        if refused := state.environment_refusal((request.get_json(silent=True) or {}).get("siteId")):
+            return refused
         return jsonify({"valid": True, "siteId": state.site_id, "environmentName": state.environment_name})
 
     @app.post("/api/v1/packager-sign-ins")
@@ -41,33 +30,31 @@ def register(app, state):
         sign_in_id = str(uuid.uuid4())
         record = {
             "pollToken": secrets.token_urlsafe(24),
-            "expiresAt": _now() + SIGN_IN_LIFETIME,
+            "expiresAt": utc_now() + SIGN_IN_LIFETIME,
             "status": "pending",
             "credentialId": None,
             "revoked": False,
         }
         with state.lock:
             state.sign_ins[sign_in_id] = record
-        response = jsonify({
+        return jsonify({
             "signInId": sign_in_id,
             "pollToken": record["pollToken"],
             "verificationUrl": f"{state.base_url()}/sign-in/{sign_in_id}",
-            "expiresAt": record["expiresAt"].isoformat(),
+            "expiresAt": timestamp(record["expiresAt"]),
             "intervalSeconds": 1,
-        })
-        response.status_code = 201
-        return response
+        }), 201
 
     @app.get("/sign-in/<sign_in_id>")
     def approve_sign_in(sign_in_id):
         with state.lock:
             record = state.sign_ins.get(sign_in_id)
-            if record is None or record["expiresAt"] <= _now():
+            if record is None or record["expiresAt"] <= utc_now():
                 return "<!doctype html><title>MISAVEX sign-in</title><p>This sign-in request is unknown or has expired.</p>", 404
             if record["status"] == "pending":
                 record["status"] = "approved"
                 record["credentialId"] = "bc_" + secrets.token_hex(12)
-                record["credentialExpiresAt"] = _now() + CREDENTIAL_LIFETIME
+                record["credentialExpiresAt"] = utc_now() + CREDENTIAL_LIFETIME
         return ("<!doctype html><title>MISAVEX sign-in</title>"
                 f"<p>Signed in to {state.environment_name}. You can close this page and return to the Packager.</p>")
 
@@ -80,12 +67,10 @@ def register(app, state):
                 return problem(404, "The sign-in request is unknown.")
             if not secrets.compare_digest(str(body.get("pollToken", "")), record["pollToken"]):
                 return problem(403, "The sign-in request belongs to another client.")
-            if record["status"] == "collected" or (record["status"] == "pending" and record["expiresAt"] <= _now()):
+            if record["status"] == "collected" or (record["status"] == "pending" and record["expiresAt"] <= utc_now()):
                 return problem(410, "The sign-in request has expired or was already used.")
             if record["status"] == "pending":
-                response = jsonify({"status": "pending"})
-                response.status_code = 202
-                return response
+                return jsonify({"status": "pending"}), 202
             record["status"] = "collected"
             return jsonify({
                 "credentialId": record["credentialId"],
@@ -94,13 +79,13 @@ def register(app, state):
                 "kmsToken": state.kms_token,
                 "displayName": "Local user",
                 "environmentName": state.environment_name,
-                "expiresAt": record["credentialExpiresAt"].isoformat(),
+                "expiresAt": timestamp(record["credentialExpiresAt"]),
             })
 
     @app.delete("/api/v1/packager-browser-credentials/<credential_id>")
     def revoke_credential(credential_id):
-        if not state.client_ok():
-            return problem(401, "The Packager Access Key or KMS Token is not valid.")
+        if refused := state.client_refusal():
+            return refused
         with state.lock:
             record = next((r for r in state.sign_ins.values()
                            if r["credentialId"] == credential_id and not r["revoked"]), None)

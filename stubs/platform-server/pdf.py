@@ -14,7 +14,7 @@ import re
 import secrets
 import struct
 import uuid
-from datetime import datetime, timedelta, timezone
+from datetime import timedelta
 
 from cryptography.exceptions import InvalidTag
 from cryptography.hazmat.primitives import hashes, serialization
@@ -22,7 +22,7 @@ from cryptography.hazmat.primitives.asymmetric import padding, rsa
 from cryptography.hazmat.primitives.ciphers.aead import AESGCM
 from flask import jsonify, request
 
-from state import problem
+from state import parse_uuid, problem, timestamp, utc_now
 
 PREFIX = "/api/v1/safe-environment/environments/<site_id>"
 
@@ -34,6 +34,7 @@ TAG_BYTES = 16
 MAX_PLAINTEXT = 128 * 1024 * 1024
 SIGNATURES = {"document": b"MVXPDF1\0", "web": b"MVXWEB1\0"}
 MAX_CIPHERTEXT = HEADER_BYTES + MAX_PLAINTEXT + (MAX_PLAINTEXT // CHUNK_BYTES) * TAG_BYTES
+BOOTSTRAP_LIFETIME = timedelta(minutes=10)
 
 
 def ciphertext_length(plaintext):
@@ -81,20 +82,9 @@ def load_public_key(pem):
     return key if isinstance(key, rsa.RSAPublicKey) and key.key_size >= 2048 else None
 
 
-def parse_guid(value):
-    try:
-        return str(uuid.UUID(str(value)))
-    except (ValueError, TypeError, AttributeError):
-        return None
-
-
-def now():
-    return datetime.now(timezone.utc).replace(microsecond=0)
-
-
 def make_catalog():
     """The environment's applications, storage connections and license profiles."""
-    created = now().isoformat()
+    created = timestamp(utc_now())
     document_app = {"id": str(uuid.uuid4()), "displayName": "Protected PDF viewer",
                     "policyMode": "view-only", "policyVersion": 1, "kind": "document"}
     web_app = {"id": str(uuid.uuid4()), "displayName": "Protected web viewer",
@@ -112,14 +102,6 @@ def make_catalog():
 def register(app, state):
     state.pdf_catalog = make_catalog()
 
-    def refuse(site_id):
-        """The refusal for a request outside this environment, or None."""
-        if not state.client_ok():
-            return problem(401, "Unknown client id or secret.")
-        if parse_guid(site_id) != state.site_id:
-            return problem(404, "Unknown environment.")
-        return None
-
     def application(app_id):
         return next((a for a in state.pdf_catalog["applications"] if a["id"] == app_id), None)
 
@@ -128,8 +110,7 @@ def register(app, state):
 
     @app.get(PREFIX + "/packaging-options")
     def pdf_packaging_options(site_id):
-        refused = refuse(site_id)
-        if refused:
+        if refused := state.environment_refusal(site_id):
             return refused
         include_web = request.args.get("includeWeb") == "true"
         catalog = state.pdf_catalog
@@ -145,8 +126,7 @@ def register(app, state):
 
     @app.post(PREFIX + "/pdf-releases")
     def pdf_provision_release(site_id):
-        refused = refuse(site_id)
-        if refused:
+        if refused := state.environment_refusal(site_id):
             return refused
         body = request.get_json(silent=True)
         if not isinstance(body, dict):
@@ -154,7 +134,7 @@ def register(app, state):
         kind = "web" if body.get("contentKind") == "web" else "document"
         if body.get("contentKind") not in (None, "web"):
             return problem(400, "Unknown content kind.")
-        app_record = application(parse_guid(body.get("applicationId")))
+        app_record = application(parse_uuid(body.get("applicationId")))
         if app_record is None or app_record["kind"] != kind:
             return problem(422, "Choose an application of this environment for this content kind.")
         title, external_id = body.get("title"), body.get("contentId")
@@ -164,7 +144,7 @@ def register(app, state):
             return problem(422, "A content ID of at most 200 characters is required.")
         profile_id = body.get("licenseProfileId")
         if profile_id is not None:
-            profile_id = parse_guid(profile_id)
+            profile_id = parse_uuid(profile_id)
             if not any(p["id"] == profile_id and p["applicationId"] == app_record["id"]
                        for p in state.pdf_catalog["licenseProfiles"]):
                 return problem(422, "The license profile does not belong to this application.")
@@ -178,7 +158,7 @@ def register(app, state):
         with state.lock:
             content = state.pdf_contents.get(external_id)
             if content is None:
-                content = {"id": str(uuid.uuid4()), "kind": kind, "title": title}
+                content = {"id": str(uuid.uuid4()), "kind": kind}
                 state.pdf_contents[external_id] = content
             elif content["kind"] != kind:
                 return problem(409, "This content ID already belongs to another content kind.")
@@ -186,29 +166,26 @@ def register(app, state):
             state.releases[release_id] = {
                 "id": release_id, "contentId": content["id"], "externalContentId": external_id,
                 "applicationId": app_record["id"], "licenseProfileId": profile_id, "kind": kind,
-                "title": title, "key": release_key, "status": "provisioned", "file": None,
+                "title": title, "key": release_key, "fileSha256": None,
             }
         encrypted = device_key.encrypt(release_key, padding.OAEP(
             mgf=padding.MGF1(algorithm=hashes.SHA256()), algorithm=hashes.SHA256(), label=None))
-        response = jsonify({"contentId": content["id"], "releaseId": release_id,
-                            "encryptedKeyBase64": base64.b64encode(encrypted).decode("ascii")})
-        response.status_code = 201
-        return response
+        return jsonify({"contentId": content["id"], "releaseId": release_id,
+                        "encryptedKeyBase64": base64.b64encode(encrypted).decode("ascii")}), 201
 
     @app.put(PREFIX + "/pdf-releases/<release_id>/file")
     def pdf_upload_file(site_id, release_id):
-        refused = refuse(site_id)
-        if refused:
+        if refused := state.environment_refusal(site_id):
             return refused
         with state.lock:
-            release = state.releases.get(parse_guid(release_id))
+            release = state.releases.get(parse_uuid(release_id))
         if release is None:
             return problem(404, "Unknown release.")
         digest = request.headers.get("X-MISAVEX-PDF-SHA256", "")
         if not re.fullmatch(r"[0-9a-f]{64}", digest):
             return problem(400, "X-MISAVEX-PDF-SHA256 must be the lowercase hex SHA-256 of the file.")
         storage_id = request.headers.get("X-MISAVEX-Storage-Connection-Id")
-        if storage_id is not None and not any(s["id"] == parse_guid(storage_id)
+        if storage_id is not None and not any(s["id"] == parse_uuid(storage_id)
                                               for s in state.pdf_catalog["storageConnections"]):
             return problem(422, "Unknown storage connection.")
         if request.content_length is None or request.content_length > MAX_CIPHERTEXT:
@@ -232,13 +209,9 @@ def register(app, state):
         except InvalidTag:
             return problem(422, "The file failed authentication under the release key.")
         with state.lock:
-            stored = release["file"]
-            if stored is not None and stored["ciphertextSha256"] != actual:
+            if release["fileSha256"] not in (None, actual):
                 return problem(409, "This release already holds another file.")
-            release["file"] = {"ciphertextSha256": actual, "ciphertextBytes": len(data),
-                               "plaintextBytes": plaintext, "storageConnectionId": storage_id,
-                               "data": data}
-            release["status"] = "published"
+            release["fileSha256"] = actual
         response = jsonify({"contentId": release["contentId"], "releaseId": release["id"],
                             "plaintextBytes": plaintext, "ciphertextBytes": len(data),
                             "ciphertextSha256": actual})
@@ -249,18 +222,17 @@ def register(app, state):
 
     @app.post(PREFIX + "/sessions")
     def pdf_bootstrap_session(site_id):
-        refused = refuse(site_id)
-        if refused:
+        if refused := state.environment_refusal(site_id):
             return refused
         body = request.get_json(silent=True)
         if not isinstance(body, dict):
             return problem(400, "A JSON body is required.")
-        app_record = application(parse_guid(body.get("applicationId")))
+        app_record = application(parse_uuid(body.get("applicationId")))
         with state.lock:
-            release = state.releases.get(parse_guid(body.get("releaseId")))
+            release = state.releases.get(parse_uuid(body.get("releaseId")))
         if app_record is None or release is None or release["applicationId"] != app_record["id"]:
             return problem(404, "Unknown application or release.")
-        if release["status"] != "published":
+        if release["fileSha256"] is None:
             return problem(409, "The release has no verified file yet; publish it first.")
         subject = body.get("subject")
         if not isinstance(subject, str) or not subject.strip():
@@ -269,18 +241,10 @@ def register(app, state):
             return problem(422, "An RSA public key (SubjectPublicKeyInfo PEM, 2048 bits or more) is required.")
         seconds = next((p["licenseSeconds"] for p in state.pdf_catalog["licenseProfiles"]
                         if p["id"] == release["licenseProfileId"]), 3600)
-        session_id = str(uuid.uuid4())
-        expires = now() + timedelta(minutes=10)
-        session = {"sessionId": session_id, "sessionToken": secrets.token_urlsafe(32),
-                   "challenge": base64.b64encode(secrets.token_bytes(32)).decode("ascii"),
-                   "expiresAt": expires.isoformat(),
-                   "safePolicy": {"policyMode": app_record["policyMode"],
-                                  "policyVersion": app_record["policyVersion"],
-                                  "allowPrint": False, "allowCopy": False, "allowScreenCapture": False,
-                                  "visibleWatermark": True, "licenseSeconds": seconds}}
-        with state.lock:
-            state.pdf_sessions[session_id] = dict(session, releaseId=release["id"], subject=subject,
-                                                  devicePublicKeyPem=body["devicePublicKeyPem"])
-        response = jsonify(session)
-        response.status_code = 201
-        return response
+        return jsonify({"sessionId": str(uuid.uuid4()), "sessionToken": secrets.token_urlsafe(32),
+                        "challenge": base64.b64encode(secrets.token_bytes(32)).decode("ascii"),
+                        "expiresAt": timestamp(utc_now() + BOOTSTRAP_LIFETIME),
+                        "safePolicy": {"policyMode": app_record["policyMode"],
+                                       "policyVersion": app_record["policyVersion"],
+                                       "allowPrint": False, "allowCopy": False, "allowScreenCapture": False,
+                                       "visibleWatermark": True, "licenseSeconds": seconds}}), 201

@@ -7,11 +7,11 @@ creation, content-name availability and the managed-storage preflight. Keys are 
 Session record, kept in `state.sessions[<session id, lowercase with hyphens>]` (read under state.lock):
     {"session": <PackagingSession JSON as GET .../local-packaging-sessions/{id} returns it>,
      "token": <Packaging Access Token (Bearer)>,
+     "expires": <datetime at which the token expires>,
+     "outputs": [<package output>],   # the listed outputs, or the one output of a session listing none
      "keys": {<key id, lowercase with hyphens>: <16 key bytes>},   # filled by CPIX exchanges
      "uploadMode": "temporary-credentials" | "presigned-urls",
-     "siteId": <environment site id>,
-     "completion": None | <body of POST .../complete>,
-     "kmsQueryParams": [<query string of each CPIX exchange>]}
+     "completion": None | <body of POST .../complete>}
 session["status"]: "created" when created (the only startable status), "packaging" from the first
 CPIX exchange, then "completed" (POST complete) or "failed" (POST fail); "expired" once
 tokenExpiresAt has passed.
@@ -22,13 +22,12 @@ Creating a guided session (the MISAVEX console that does this is not part of the
     body (every field optional):
       {"contentId": "content-<random>", "contentTitle": <contentId>,
        "packagingFormat": "cmaf-cbcs" | "dash-cenc" | "hls-fairplay",
-       "encryptionScheme": "cbcs" | "cenc"            (default: cenc for dash-cenc, else cbcs),
        "drmSystems": ["widevine", "playready", "fairplay", "wiseplay"]  (default by format),
        "trackTypes": ["audio", "video_full_hd"]      (default: the renditions' tracks + audio),
-       "encryptAudio": true                           (false: no audio key),
        "encodingConfiguration": null | {"inputMode": "encode-source" | "pre-encoded" | "encode-audio",
             "videoCodec", "audioCodec", "audioBitrateKbps", "encodingPreset", "allowUpscale",
-            "renditions": [<rendition object> | "sd" | "hd" | "full-hd" | "uhd" | "uhd2"],
+            "renditions": [{"tier", "label", "width", "height", "trackType", "targetBitrateKbps",
+                            "maxBitrateKbps", "maxFrameRate"}],
             "rateControl", "segmentDuration"},
        "packageOutputs": null | [{"packagingFormat", "encryptionScheme", "drmSystems", "trackTypes",
             "keyTrackTypes", "relativeOutputPath", "encryptAudio"}],
@@ -36,18 +35,18 @@ Creating a guided session (the MISAVEX console that does this is not part of the
     answers 201 {"sessionId": <uuid>, "packagingAccessToken": <one-time token>}
 """
 import base64
-import datetime
 import secrets
 import uuid
 import xml.etree.ElementTree as ET
+from datetime import timedelta
 from urllib.parse import parse_qsl
 
 from flask import Response, jsonify, request
 
-from state import problem
+from state import parse_uuid, problem, timestamp, utc_now
 
 API = "/api/v1/local-packaging-sessions"
-TOKEN_HOURS = 24
+TOKEN_LIFETIME = timedelta(hours=24)
 TRACK_TYPES = ("audio", "video_sd", "video_hd", "video_full_hd", "video_uhd1", "video_uhd2")
 DRM_SYSTEMS = {"widevine": "edef8ba9-79d6-4ace-a3c8-27dcd51d21ed",
                "playready": "9a04f079-9840-4286-ab92-e65be0885f95",
@@ -57,12 +56,6 @@ FORMATS = {"dash-cenc": ("cenc", ["widevine", "playready"]),
            "hls-fairplay": ("cbcs", ["fairplay"]),
            "cmaf-cbcs": ("cbcs", ["widevine", "playready", "fairplay"])}
 CUSTOMIZED_FORMATS = {"dash": "dash-cenc", "hls": "hls-fairplay", "cmaf": "cmaf-cbcs"}
-STANDARD_RENDITIONS = {  # tier: (label, width, height, trackType, target kbps, max kbps, max fps)
-    "sd": ("SD 480p", 854, 480, "video_sd", 1200, 1800, 30),
-    "hd": ("HD 720p", 1280, 720, "video_hd", 2500, 3500, 30),
-    "full-hd": ("Full HD 1080p", 1920, 1080, "video_hd", 5000, 7000, 30),
-    "uhd": ("UHD 2160p", 3840, 2160, "video_uhd1", 15000, 22000, 60),
-    "uhd2": ("UHD2 8K 4320p", 7680, 4320, "video_uhd2", 50000, 75000, 60)}
 CPIX = "urn:dashif:org:cpix"
 PSKC = "urn:ietf:params:xml:ns:keyprov:pskc"
 
@@ -73,12 +66,8 @@ class BadRequest(ValueError):
 
 def find_session(state, session_id):
     """The session record for an id in any UUID form, or None."""
-    try:
-        key = str(uuid.UUID(str(session_id)))
-    except ValueError:
-        return None
     with state.lock:
-        return state.sessions.get(key)
+        return state.sessions.get(parse_uuid(session_id))
 
 
 def bearer_ok(record):
@@ -87,17 +76,18 @@ def bearer_ok(record):
     return header.startswith("Bearer ") and secrets.compare_digest(header[7:].strip(), record["token"])
 
 
-def timestamp(moment):
-    return moment.astimezone(datetime.timezone.utc).isoformat().replace("+00:00", "Z")
+def query_pairs(text):
+    """The sorted name-value pairs of a query string; ValueError when it is not one."""
+    return sorted(parse_qsl((text or "").lstrip("?"), strict_parsing=True))
 
 
-def string_list(value, name, allowed=None):
+def string_list(value, name, allowed):
     if value is None:
         return None
     if not isinstance(value, list) or not all(isinstance(item, str) for item in value):
         raise BadRequest(f"{name} must be a list of strings.")
     items = [item.strip().lower() for item in value]
-    bad = [item for item in items if allowed is not None and item not in allowed]
+    bad = [item for item in items if item not in allowed]
     if bad or len(set(items)) != len(items):
         raise BadRequest(f"{name} contains an unsupported or repeated value: {', '.join(bad) or 'repeat'}.")
     return items
@@ -127,42 +117,24 @@ def make_output(spec, fallback):
             "encryptAudio": encrypt_audio}
 
 
-def expand_renditions(configuration):
-    """Tier names in `renditions` become the standard rendition of that tier."""
-    renditions = []
-    for item in configuration.get("renditions") or []:
-        if isinstance(item, str):
-            tier = item.strip().lower().replace("_", "-")
-            if tier not in STANDARD_RENDITIONS:
-                raise BadRequest(f"Unknown rendition tier {item}.")
-            label, width, height, track, target, maximum, fps = STANDARD_RENDITIONS[tier]
-            item = {"tier": tier, "label": label, "width": width, "height": height, "trackType": track,
-                    "targetBitrateKbps": target, "maxBitrateKbps": maximum, "maxFrameRate": fps}
-        renditions.append(item)
-    return {"videoCodec": "h264", "audioCodec": "aac", "audioBitrateKbps": 128, "encodingPreset": "balanced",
-            "allowUpscale": False, "rateControl": "predictable-bitrate", "segmentDuration": 4.0,
-            **configuration, "renditions": renditions}
-
-
 def new_session(state, content_id, title, outputs, mode, encoding=None, customized=None,
                 several_outputs=False, upload_mode="temporary-credentials"):
     """Stores a new session record and returns it."""
     first = outputs[0]
+    expires = utc_now() + TOKEN_LIFETIME
     session = {"id": str(uuid.uuid4()), "contentId": content_id, "contentTitle": title,
                "packagingFormat": first["packagingFormat"], "encryptionScheme": first["encryptionScheme"],
                "drmSystems": first["drmSystems"], "keys": first["keys"],
                # A session without listed outputs declares only its key tracks (its single output's keys).
                "trackTypes": first["trackTypes"] if several_outputs else first["keyTrackTypes"],
-               "status": "created",
-               "tokenExpiresAt": timestamp(datetime.datetime.now(datetime.timezone.utc)
-                                           + datetime.timedelta(hours=TOKEN_HOURS)),
+               "status": "created", "tokenExpiresAt": timestamp(expires),
                "errorCode": None, "errorMessage": None,
                "packageOutputId": None if several_outputs else first["outputId"],
                "encodingConfiguration": encoding,
                "packageOutputs": outputs if several_outputs else None,
                "packagingMode": mode, "customizedConfiguration": customized}
-    record = {"session": session, "token": "mvxpat_" + secrets.token_urlsafe(32), "keys": {},
-              "uploadMode": upload_mode, "siteId": state.site_id, "completion": None, "kmsQueryParams": []}
+    record = {"session": session, "token": "mvxpat_" + secrets.token_urlsafe(32), "expires": expires,
+              "outputs": outputs, "keys": {}, "uploadMode": upload_mode, "completion": None}
     with state.lock:
         state.sessions[session["id"]] = record
     return record
@@ -171,20 +143,17 @@ def new_session(state, content_id, title, outputs, mode, encoding=None, customiz
 def current_session(record):
     """The session JSON, marked expired once its token time has passed."""
     session = record["session"]
-    expires = datetime.datetime.fromisoformat(session["tokenExpiresAt"].replace("Z", "+00:00"))
-    if session["status"] in ("created", "packaging") and expires <= datetime.datetime.now(datetime.timezone.utc):
+    if session["status"] in ("created", "packaging") and record["expires"] <= utc_now():
         session["status"] = "expired"
     return session
 
 
-def session_outputs(session):
-    """The outputs keyed by output id; a single-output session answers on its own id and the
-    session-wide route (key None)."""
-    if session.get("packageOutputs"):
-        return {output["outputId"]: output for output in session["packageOutputs"]}
-    single = {"outputId": session.get("packageOutputId"), "encryptionScheme": session["encryptionScheme"],
-              "keys": session["keys"], "drmSystems": session["drmSystems"]}
-    return {None: single, session.get("packageOutputId"): single}
+def find_output(record, output_id):
+    """The package output an exchange names by its id; the session-wide route (no id) serves the
+    single output of a session without listed outputs."""
+    if output_id is None:
+        return record["outputs"][0] if record["session"]["packageOutputs"] is None else None
+    return next((output for output in record["outputs"] if output["outputId"] == parse_uuid(output_id)), None)
 
 
 def read_cpix_request(body):
@@ -208,10 +177,10 @@ def read_cpix_request(body):
 
 
 def normalize_kid(value):
-    try:
-        return str(uuid.UUID(str(value)))
-    except ValueError:
+    kid = parse_uuid(value)
+    if kid is None:
         raise BadRequest(f"The CPIX request names an invalid KID: {value}.")
+    return kid
 
 
 def cpix_response(content_id, output, keys):
@@ -221,37 +190,24 @@ def cpix_response(content_id, output, keys):
     root = ET.Element(f"{{{CPIX}}}CPIX", {"contentId": content_id or "", "version": "2.3"})
     key_list = ET.SubElement(root, f"{{{CPIX}}}ContentKeyList")
     for declared in output["keys"]:
-        kid = str(uuid.UUID(declared["keyId"]))
         element = ET.SubElement(key_list, f"{{{CPIX}}}ContentKey",
-                                {"kid": kid, "commonEncryptionScheme": output["encryptionScheme"]})
+                                {"kid": declared["keyId"], "commonEncryptionScheme": output["encryptionScheme"]})
         secret = ET.SubElement(ET.SubElement(element, f"{{{CPIX}}}Data"), f"{{{PSKC}}}Secret")
-        ET.SubElement(secret, f"{{{PSKC}}}PlainValue").text = base64.b64encode(keys[kid]).decode()
+        ET.SubElement(secret, f"{{{PSKC}}}PlainValue").text = base64.b64encode(keys[declared["keyId"]]).decode()
     systems = ET.SubElement(root, f"{{{CPIX}}}DRMSystemList")
     for name in output["drmSystems"]:
         for declared in output["keys"]:
-            ET.SubElement(systems, f"{{{CPIX}}}DRMSystem",
-                          {"kid": str(uuid.UUID(declared["keyId"])), "systemId": DRM_SYSTEMS[name]})
+            ET.SubElement(systems, f"{{{CPIX}}}DRMSystem", {"kid": declared["keyId"], "systemId": DRM_SYSTEMS[name]})
     rules = ET.SubElement(root, f"{{{CPIX}}}ContentKeyUsageRuleList")
     for declared in output["keys"]:
         rule = ET.SubElement(rules, f"{{{CPIX}}}ContentKeyUsageRule",
-                             {"kid": str(uuid.UUID(declared["keyId"])),
+                             {"kid": declared["keyId"],
                               "intendedTrackType": "AUDIO" if declared["trackType"] == "audio" else "VIDEO"})
         ET.SubElement(rule, f"{{{CPIX}}}LabelFilter", {"label": declared["trackType"]})
     return b'<?xml version="1.0" encoding="UTF-8"?>\n' + ET.tostring(root, encoding="utf-8")
 
 
 def register(app, state):
-    def environment_refusal(body):
-        if not state.client_ok():
-            return problem(401, "Unknown client id or secret.")
-        site = str(body.get("siteId") or "")
-        try:
-            if str(uuid.UUID(site)) != state.site_id:
-                return problem(403, "The client credentials do not belong to this environment.")
-        except ValueError:
-            return problem(400, "siteId must be the environment's UUID.")
-        return None
-
     def authorized(session_id):
         """(record, None) for a request with the session's token, else (None, problem)."""
         record = find_session(state, session_id)
@@ -263,20 +219,19 @@ def register(app, state):
 
     @app.post("/stand-in/packaging-sessions")
     def create_guided_session():
-        if not state.client_ok():
-            return problem(401, "Unknown client id or secret.")
+        if refused := state.client_refusal():
+            return refused
         body = request.get_json(silent=True) or {}
         try:
             encoding = body.get("encodingConfiguration")
-            if encoding is not None:
-                encoding = expand_renditions(encoding)
+            if encoding is not None and not isinstance(encoding, dict):
+                raise BadRequest("encodingConfiguration must be an object.")
             tracks = body.get("trackTypes")
             if tracks is None:
-                tracks = [r.get("trackType") for r in (encoding or {}).get("renditions") or []]
-                tracks = list(dict.fromkeys(tracks + ["audio"])) if encoding else ["audio", "video_full_hd"]
+                tracks = list(dict.fromkeys([r.get("trackType") for r in encoding.get("renditions") or []]
+                                            + ["audio"])) if encoding else ["audio", "video_full_hd"]
             fallback = {"packagingFormat": body.get("packagingFormat") or "cmaf-cbcs",
-                        "encryptionScheme": body.get("encryptionScheme"), "drmSystems": body.get("drmSystems"),
-                        "trackTypes": tracks, "encryptAudio": body.get("encryptAudio", True)}
+                        "drmSystems": body.get("drmSystems"), "trackTypes": tracks}
             specs = body.get("packageOutputs")
             if specs is not None and (not isinstance(specs, list) or not specs):
                 raise BadRequest("packageOutputs must be a non-empty list.")
@@ -289,15 +244,12 @@ def register(app, state):
         content_id = str(body.get("contentId") or "content-" + secrets.token_hex(4))
         record = new_session(state, content_id, body.get("contentTitle") or content_id, outputs, "guided",
                              encoding=encoding, several_outputs=specs is not None, upload_mode=upload_mode)
-        response = jsonify({"sessionId": record["session"]["id"], "packagingAccessToken": record["token"]})
-        response.status_code = 201
-        return response
+        return jsonify({"sessionId": record["session"]["id"], "packagingAccessToken": record["token"]}), 201
 
     @app.post(API + "/customized")
     def create_customized_session():
         body = request.get_json(silent=True) or {}
-        refused = environment_refusal(body)
-        if refused:
+        if refused := state.environment_refusal(body.get("siteId")):
             return refused
         configuration = body.get("configuration")
         content_id = body.get("contentId")
@@ -314,18 +266,14 @@ def register(app, state):
             tracks = string_list(configuration.get("trackTypes"), "configuration.trackTypes", TRACK_TYPES)
             if not tracks:
                 raise BadRequest("configuration.trackTypes must name at least one track type.")
-            drm = string_list(configuration.get("drmSystems"), "configuration.drmSystems", DRM_SYSTEMS)
-            query = configuration.get("kmsQueryParams")
-            if query:
-                parse_qsl(str(query).lstrip("?"), strict_parsing=True)
-            packaging_format = CUSTOMIZED_FORMATS[packaging_type]
+            query_pairs(configuration.get("kmsQueryParams"))
             # One key for every track unless the configuration asks for several keys; a single key is
             # bound to the lowest video tier, which the audio borrows.
             key_tracks = tracks if configuration.get("multiKey") or len(tracks) == 1 \
-                else [next((t for t in ("video_sd", "video_hd", "video_full_hd") + TRACK_TYPES
-                            if t in tracks and t != "audio"), tracks[0])]
-            spec = {"packagingFormat": packaging_format, "drmSystems": drm, "trackTypes": tracks,
-                    "keyTrackTypes": key_tracks, "encryptAudio": configuration.get("encryptAudio", True)}
+                else [next((t for t in TRACK_TYPES if t in tracks and t != "audio"), tracks[0])]
+            spec = {"packagingFormat": CUSTOMIZED_FORMATS[packaging_type], "drmSystems": configuration.get("drmSystems"),
+                    "trackTypes": tracks, "keyTrackTypes": key_tracks,
+                    "encryptAudio": configuration.get("encryptAudio", True)}
             outputs = [make_output(spec, {})]
             if configuration.get("packagingProfile") == "maximum-compatibility":
                 # A CBCS package for every system, and a CENC DASH package for the DASH systems.
@@ -341,11 +289,9 @@ def register(app, state):
         record = new_session(state, content_id.strip(), body.get("contentTitle") or content_id.strip(), outputs,
                              "customized", customized=configuration, several_outputs=True)
         session_url = f"{state.base_url()}{API}/{record['session']['id']}"
-        response = jsonify({"session": record["session"], "packagingAccessToken": record["token"],
-                            "sessionUrl": session_url, "cpixUrl": session_url + "/cpix",
-                            "completeUrl": session_url + "/complete", "failUrl": session_url + "/fail"})
-        response.status_code = 201
-        return response
+        return jsonify({"session": record["session"], "packagingAccessToken": record["token"],
+                        "sessionUrl": session_url, "cpixUrl": session_url + "/cpix",
+                        "completeUrl": session_url + "/complete", "failUrl": session_url + "/fail"}), 201
 
     @app.get(API + "/<session_id>")
     def get_session(session_id):
@@ -364,24 +310,20 @@ def register(app, state):
         session = record["session"]
         query = request.query_string.decode("utf-8", "replace")
         try:
-            if query:
-                parse_qsl(query, strict_parsing=True)
+            same_query = query_pairs(query) == query_pairs((session["customizedConfiguration"] or {})
+                                                          .get("kmsQueryParams"))
         except ValueError:
-            return problem(400, "The KMS query parameters are not a valid query string.")
-        expected_query = ((session.get("customizedConfiguration") or {}).get("kmsQueryParams") or "").lstrip("?")
-        if expected_query and sorted(parse_qsl(query)) != sorted(parse_qsl(expected_query)):
+            same_query = False
+        if not same_query:
             return problem(400, "The KMS query parameters differ from the Packaging Session's configuration.")
-        try:
-            output = session_outputs(session).get(str(uuid.UUID(output_id)) if output_id else None)
-        except ValueError:
-            output = None
+        output = find_output(record, output_id)
         if output is None:
             return problem(404, "The Packaging Session has no such package output.")
         try:
             content_id, requested, labels = read_cpix_request(request.get_data())
         except BadRequest as error:
             return problem(400, str(error))
-        declared = {str(uuid.UUID(key["keyId"])): key["trackType"] for key in output["keys"]}
+        declared = {key["keyId"]: key["trackType"] for key in output["keys"]}
         if content_id != session["contentId"]:
             return problem(400, "The CPIX request names another content ID.")
         if sorted(kid for kid, _ in requested) != sorted(declared):
@@ -394,7 +336,6 @@ def register(app, state):
             if session["status"] not in ("created", "packaging"):
                 return problem(409, f"The Packaging Session is {session['status']}; no keys are issued.")
             session["status"] = "packaging"
-            record["kmsQueryParams"].append(query)
             for kid in declared:
                 record["keys"].setdefault(kid, secrets.token_bytes(16))
             keys = dict(record["keys"])
@@ -410,11 +351,10 @@ def register(app, state):
             return problem(400, "The completion must name the manifest path.")
         if not body.get("packagerVersion") or not body.get("shakaVersion"):
             return problem(400, "The completion must name the packager and Shaka Packager versions.")
-        outputs = session_outputs(record["session"])
-        for reported in body.get("outputs") or []:
-            if not isinstance(reported, dict) or str(reported.get("outputId")) not in \
-                    {str(output_id) for output_id in outputs if output_id}:
-                return problem(400, "The completion names a package output of another session.")
+        output_ids = {output["outputId"] for output in record["outputs"]}
+        if any(not isinstance(reported, dict) or parse_uuid(reported.get("outputId")) not in output_ids
+               for reported in body.get("outputs") or []):
+            return problem(400, "The completion names a package output of another session.")
         with state.lock:
             session = record["session"]
             if session["status"] != "packaging":
@@ -436,60 +376,52 @@ def register(app, state):
             session["status"] = "failed"
             session["errorCode"] = str(body.get("errorCode") or "local_packaging_failed")
             session["errorMessage"] = str(body.get("errorMessage") or "")[:2000]
-            record["failure"] = body
         return "", 204
 
     @app.post(API + "/content-availability")
     def content_availability():
         body = request.get_json(silent=True) or {}
-        refused = environment_refusal(body)
-        if refused:
+        if refused := state.environment_refusal(body.get("siteId")):
             return refused
         content_id = str(body.get("contentId") or "").strip().lower()
         title = str(body.get("contentTitle") or "").strip().lower()
-        used_ids, used_titles = set(), set()
         with state.lock:
-            for record in state.sessions.values():
-                if record.get("siteId") == state.site_id:
-                    used_ids.add(str(record["session"].get("contentId") or "").strip().lower())
-                    used_titles.add(str(record["session"].get("contentTitle") or "").strip().lower())
-            for release in list(getattr(state, "releases", {}).values()):
-                if isinstance(release, dict):
-                    for name in ("externalContentId", "contentId"):
-                        used_ids.add(str(release.get(name) or "").strip().lower())
-                    used_titles.add(str(release.get("title") or "").strip().lower())
-        used_ids.discard("")
-        used_titles.discard("")
+            named = [(record["session"]["contentId"], record["session"]["contentTitle"])
+                     for record in state.sessions.values()]
+            named += [(release["externalContentId"], release["title"]) for release in state.releases.values()]
+        used_ids = {str(used).strip().lower() for used, _ in named}
+        used_titles = {str(used).strip().lower() for _, used in named}
         return jsonify({"contentIdAvailable": bool(content_id) and content_id not in used_ids,
                         "titleAvailable": bool(title) and title not in used_titles})
 
     @app.post("/api/v1/local-packaging-storage/preflight")
     def storage_preflight():
         body = request.get_json(silent=True) or {}
-        refused = environment_refusal(body)
-        if refused:
+        if refused := state.environment_refusal(body.get("siteId")):
             return refused
         estimated = body.get("estimatedBytes")
         if not isinstance(estimated, int) or estimated < 0:
             return problem(400, "estimatedBytes must be a non-negative whole number.")
-        connections = (getattr(state, "pdf_catalog", None) or {}).get("storageConnections") or []
+        # Without a connection id the package goes to the managed storage (uploads.py); a named
+        # connection must be one of the environment's storage connections (pdf.py).
         requested = body.get("storageConnectionId")
-        connection = next((c for c in connections if requested is None or str(c.get("id")) == str(requested)), None)
-        if requested is not None and connection is None:
+        connection = {"id": None, "provider": "s3-compatible", "displayName": "MISAVEX managed storage"}
+        if requested is not None:
+            connection = next((c for c in state.pdf_catalog["storageConnections"]
+                               if c["id"] == parse_uuid(requested)), None)
+        if connection is None:
             return jsonify({"canUpload": False, "code": "storage_connection_not_found",
                             "storageConnectionId": requested, "provider": None, "storageName": None,
                             "availableBytes": None, "estimatedBytes": estimated,
                             "message": "The storage connection is not verified for this environment.",
                             "provisioningRequested": False})
         with state.lock:
-            used = sum(int(((upload or {}).get("published") or {}).get("totalBytes") or 0)
-                       for upload in state.uploads.values() if isinstance(upload, dict))
+            used = sum(upload["published"]["totalBytes"] for upload in state.uploads.values() if "published" in upload)
         available = max(state.storage_quota_bytes - used, 0)
         fits = estimated <= available
         return jsonify({"canUpload": fits, "code": "ready" if fits else "quota_exceeded",
-                        "storageConnectionId": (connection or {}).get("id"),
-                        "provider": (connection or {}).get("provider", "s3-compatible"),
-                        "storageName": (connection or {}).get("displayName", "MISAVEX managed storage"),
+                        "storageConnectionId": connection["id"], "provider": connection["provider"],
+                        "storageName": connection["displayName"],
                         "availableBytes": available, "estimatedBytes": estimated,
                         "message": "Storage is ready for this package." if fits
                         else "The estimated package size exceeds the storage available to this environment.",

@@ -18,18 +18,11 @@ from state import problem
 PLATFORM = re.compile(r"^(win|osx|linux)-[a-z0-9]+$")
 
 
-def _selections(state):
-    with state.lock:
-        if state.update is None:
-            state.update = {}
-        return state.update
-
-
 def register(app, state):
     @app.post("/stand-in/packager-releases/<platform>")
     def select_release(platform):
-        if not state.client_ok():
-            return problem(401, "The Packager Access Key or KMS Token is not valid.")
+        if refused := state.client_refusal():
+            return refused
         version = (request.args.get("version") or "").strip()
         data = request.get_data()
         if not PLATFORM.match(platform) or not version or not data:
@@ -38,23 +31,21 @@ def register(app, state):
         file_id = str(uuid.uuid4())
         selection = {"version": version, "sha256": published, "fileId": file_id, "data": data}
         with state.lock:
-            _selections(state)[platform] = selection
-        response = jsonify(_describe(selection))
-        response.status_code = 201
-        return response
+            state.selections[platform] = selection
+        return jsonify(_describe(selection)), 201
 
     @app.delete("/stand-in/packager-releases/<platform>")
     def clear_release(platform):
-        if not state.client_ok():
-            return problem(401, "The Packager Access Key or KMS Token is not valid.")
+        if refused := state.client_refusal():
+            return refused
         with state.lock:
-            _selections(state).pop(platform, None)
+            state.selections.pop(platform, None)
         return "", 204
 
     @app.get("/api/v1/packager-releases/selected")
     def selected_release():
         with state.lock:
-            selection = _selections(state).get(request.args.get("platform", ""))
+            selection = state.selections.get(request.args.get("platform", ""))
         if selection is None:
             return "", 204
         return jsonify(_describe(selection))
@@ -62,7 +53,7 @@ def register(app, state):
     @app.get("/api/v1/packager-releases/files/<file_id>")
     def release_file(file_id):
         with state.lock:
-            selection = next((s for s in _selections(state).values() if s["fileId"] == file_id), None)
+            selection = next((s for s in state.selections.values() if s["fileId"] == file_id), None)
         if selection is None:
             return problem(404, "The packager build is no longer selected.")
         return Response(selection["data"], mimetype="application/zip")

@@ -7,13 +7,13 @@ and publishes a package only after reading every stored object back, checking it
 SHA-256 against the uploaded inventory, and checking that every manifest named by the session's
 completion is stored and carries the session's key IDs.
 """
-import datetime
 import hashlib
 import json
 import posixpath
 import re
 import secrets
 import uuid
+from datetime import timedelta
 
 import boto3
 from botocore.config import Config
@@ -21,11 +21,11 @@ from flask import jsonify, request
 from moto.server import ThreadedMotoServer
 
 import sessions
-from state import problem
+from state import parse_uuid, problem, timestamp, utc_now
 
 BUCKET = "misavex-packages"
-GRANT_SECONDS = 3600
-URL_SECONDS = 900
+GRANT_LIFETIME = timedelta(hours=1)
+URL_LIFETIME = timedelta(minutes=15)
 SHA256_HEX = re.compile(r"^[0-9a-f]{64}$")
 
 
@@ -52,9 +52,7 @@ def register(app, state):
         record = sessions.find_session(state, session_id)
         if record is None:
             return None, problem(404, "Packaging Session not found.")
-        environment_ok = (state.client_ok()
-                          and request.headers.get("X-MISAVEX-Site-Id", "").strip().lower() == state.site_id)
-        if not (sessions.bearer_ok(record) or environment_ok):
+        if not sessions.bearer_ok(record) and state.environment_refusal(request.headers.get("X-MISAVEX-Site-Id")):
             return None, problem(401, "The upload request is not authorized for this Packaging Session.")
         if record["session"]["status"] != "completed":
             return None, problem(409, "Only a locally completed Packaging Session can be uploaded.")
@@ -65,30 +63,31 @@ def register(app, state):
             upload = state.uploads.setdefault(record["session"]["id"], {"packageId": uuid.uuid4().hex})
         return f"packages/{upload['packageId']}"
 
-    def timestamp(seconds=0):
-        return sessions.timestamp(datetime.datetime.now(datetime.timezone.utc) + datetime.timedelta(seconds=seconds))
+    def read(key):
+        return s3.get_object(Bucket=BUCKET, Key=key)["Body"].read()
 
     @app.post("/api/v1/local-packaging-sessions/<session_id>/upload-grant")
     def upload_grant(session_id):
         record, error = authorized(session_id)
         if error:
             return error
-        mode = record.get("uploadMode") or "temporary-credentials"
+        mode = record["uploadMode"]
         credentials = None
-        if mode != "presigned-urls":
+        if mode == "temporary-credentials":
             credentials = {"accessKeyId": "ASIA" + secrets.token_hex(8).upper(),
                            "secretAccessKey": secrets.token_urlsafe(30),
                            "sessionToken": secrets.token_urlsafe(48)}
         return jsonify({"provider": "s3-compatible", "bucketName": BUCKET, "endpointUrl": endpoint,
                         "publicBaseUrl": public_base_url, "objectPrefix": package_prefix(record),
-                        "expiresAt": timestamp(GRANT_SECONDS), "credentials": credentials, "uploadMode": mode})
+                        "expiresAt": timestamp(utc_now() + GRANT_LIFETIME), "credentials": credentials,
+                        "uploadMode": mode})
 
     @app.post("/api/v1/local-packaging-sessions/<session_id>/upload-url")
     def upload_url(session_id):
         record, error = authorized(session_id)
         if error:
             return error
-        if record.get("uploadMode") != "presigned-urls":
+        if record["uploadMode"] != "presigned-urls":
             return problem(409, "This Packaging Session uploads with temporary credentials.")
         body = request.get_json(silent=True) or {}
         path, length, checksum = body.get("relativePath"), body.get("byteLength"), body.get("checksumSha256")
@@ -97,12 +96,12 @@ def register(app, state):
             return problem(400, "An upload URL needs a relative path, a byte length and a SHA-256.")
         key = f"{package_prefix(record)}/{path}"
         url = s3.generate_presigned_url(
-            "put_object", ExpiresIn=URL_SECONDS,
+            "put_object", ExpiresIn=int(URL_LIFETIME.total_seconds()),
             Params={"Bucket": BUCKET, "Key": key, "ContentType": content_type, "Metadata": {"sha256": checksum}})
         return jsonify({"method": "PUT", "uploadUrl": url,
                         "headers": {"Content-Type": content_type, "x-amz-meta-sha256": checksum},
                         "objectPath": key, "publicUrl": f"{public_base_url}/{key}",
-                        "expiresAt": timestamp(URL_SECONDS)})
+                        "expiresAt": timestamp(utc_now() + URL_LIFETIME)})
 
     @app.post("/api/v1/local-packaging-sessions/<session_id>/upload-complete")
     def upload_complete(session_id):
@@ -120,32 +119,33 @@ def register(app, state):
                     or not SHA256_HEX.match(str(checksum)):
                 return problem(400, f"Invalid or repeated inventory entry: {path}")
             try:
-                stored = s3.get_object(Bucket=BUCKET, Key=f"{prefix}/{path}")["Body"].read()
+                stored = read(f"{prefix}/{path}")
             except s3.exceptions.NoSuchKey:
                 return problem(422, f"The object {path} was not uploaded.")
             if len(stored) != length or hashlib.sha256(stored).hexdigest() != checksum:
                 return problem(422, f"The stored object {path} does not match its byte length and SHA-256.")
             inventory[path] = (length, checksum)
 
-        completion = record.get("completion") or {}
         outputs = []
-        for output in record["session"].get("packageOutputs") or [None]:
-            named = completion_manifests(completion, output)
+        for output in record["outputs"]:
+            named = completion_manifests(record["completion"], output["outputId"])
             if not named:
                 return problem(422, "The completed Packaging Session names no manifest.")
             manifest_urls = {}
             for kind, path in named.items():
                 if path not in inventory:
                     return problem(422, f"The manifest {path} named by the completed session was not uploaded.")
-                text = read_manifest(s3, prefix, path, inventory)
-                if not any(kid in text or kid.replace("-", "") in text for kid in declared_kids(output or record["session"])):
+                # An HLS master playlist brings the stored media playlists it names, which hold the key lines.
+                text = read(f"{prefix}/{path}").decode("utf-8", "replace")
+                if path.endswith(".m3u8"):
+                    text += "".join(read(f"{prefix}/{name}").decode("utf-8", "replace")
+                                    for name in playlist_entries(path, text) if name in inventory)
+                text = text.lower()
+                if not any(key["keyId"] in text or key["keyId"].replace("-", "") in text for key in output["keys"]):
                     return problem(422, f"The manifest {path} carries none of the session's key IDs.")
                 manifest_urls[kind] = f"{public_base_url}/{prefix}/{path}"
-            source = output or record["session"]
-            outputs.append({"outputId": (output or {}).get("outputId") or source.get("packageOutputId") or source["id"],
-                            "packagingFormat": source.get("packagingFormat"),
-                            "encryptionKeySetId": (output or {}).get("encryptionKeySetId"),
-                            "drmSystems": source.get("drmSystems") or [],
+            outputs.append({"outputId": output["outputId"], "packagingFormat": output["packagingFormat"],
+                            "encryptionKeySetId": output["encryptionKeySetId"], "drmSystems": output["drmSystems"],
                             "manifestUrls": manifest_urls})
 
         listing = "".join(f"{path}\t{length}\t{checksum}\n" for path, (length, checksum) in sorted(inventory.items()))
@@ -153,24 +153,16 @@ def register(app, state):
                   "objectPrefix": prefix, "objectCount": len(inventory),
                   "totalBytes": sum(length for length, _ in inventory.values()),
                   "inventorySha256": hashlib.sha256(listing.encode()).hexdigest(),
-                  "publishedAt": timestamp(), "outputs": outputs}
+                  "publishedAt": timestamp(utc_now()), "outputs": outputs}
         with state.lock:
             state.uploads[record["session"]["id"]]["published"] = result
         return jsonify(result)
 
 
-def read_manifest(s3, prefix, path, inventory):
-    """A stored manifest's text in lower case; an HLS master playlist brings the stored media
-    playlists it names, which hold the key lines."""
-    def read(name):
-        return s3.get_object(Bucket=BUCKET, Key=f"{prefix}/{name}")["Body"].read().decode("utf-8", "replace")
-    text = read(path)
-    if path.endswith(".m3u8"):
-        for line in text.splitlines():
-            name = posixpath.normpath(posixpath.join(posixpath.dirname(path), line.strip()))
-            if line and not line.startswith("#") and name in inventory:
-                text += read(name)
-    return text.lower()
+def playlist_entries(path, text):
+    """The object paths of the URI lines of a playlist stored at path."""
+    return [posixpath.normpath(posixpath.join(posixpath.dirname(path), line.strip()))
+            for line in text.splitlines() if line.strip() and not line.startswith("#")]
 
 
 def safe_path(path):
@@ -179,18 +171,13 @@ def safe_path(path):
             and all(part not in ("", ".", "..") for part in path.split("/")))
 
 
-def declared_kids(source):
-    """The key IDs of a session or package output, lowercase with hyphens."""
-    return {str(uuid.UUID(key["keyId"])) for key in source.get("keys") or []}
-
-
-def completion_manifests(completion, output):
-    """The manifests the completion names for one output (or for the whole session when it has
-    no outputs), keyed by kind; the packager reports them relative to the uploaded folder."""
-    named = dict(completion.get("manifestPaths") or {})
-    if output is not None:
-        named = next((dict(reported.get("manifestPaths") or {}) for reported in completion.get("outputs") or []
-                      if str(reported.get("outputId")) == str(output.get("outputId"))), {})
-    elif not named and completion.get("manifestPath"):
-        named["dash" if completion["manifestPath"].endswith(".mpd") else "hls"] = completion["manifestPath"]
+def completion_manifests(completion, output_id):
+    """The manifests the completion names for one output (else for the whole session), keyed by
+    kind; the packager reports them relative to the uploaded folder."""
+    reported = next((item for item in completion.get("outputs") or []
+                     if parse_uuid(item.get("outputId")) == output_id), None)
+    named = (reported or completion).get("manifestPaths") or {}
+    if not named and not reported:
+        path = completion["manifestPath"]
+        named = {"dash" if path.endswith(".mpd") else "hls": path}
     return {kind: str(path).replace("\\", "/").removeprefix("./") for kind, path in named.items()}
