@@ -35,7 +35,7 @@ public sealed class StateTests(PlatformServer server) : PlatformTest(server)
 
         var french = Programs.Cli(["user-data", "initialize-language", "fr"]);
         Assert.Equal(1, french.ExitCode);
-        Assert.Matches("Unknown command|Unexpected argument", french.Error);
+        Assert.Contains("Unexpected argument: initialize-language", french.Error);
         Assert.Equal("es", PackagerLanguage.ReadPreference(preference));
     }
 
