@@ -249,6 +249,9 @@ public sealed partial class MainWindow : Window
     await MisaVex.Packager.Presentation.PackagerUiLanguage.Localized(dialog).ShowDialog(this);
   }
 
+  /// <summary>The main grid's row-edit preflight that the last track dialog attached.</summary>
+  private EventHandler<DataGridRowEditEndedEventArgs>? _commitEditedTrack;
+
   private async Task AddTracksAsync(bool subtitles)
   {
     // The PDF check comes before the _isRunning check, so selecting a PDF always logs why tracks
@@ -334,13 +337,15 @@ public sealed partial class MainWindow : Window
       dialog.Close(true);
     };
     // After a row of the main batch grid finishes editing, and while no batch is running, the
-    // edited item is preflighted again.
+    // edited item is preflighted again. The handler an earlier dialog attached is removed first,
+    // so the grid keeps a single one.
     EventHandler<DataGridRowEditEndedEventArgs> commitEditedTrack = async (_, args) =>
     {
       if (!_isRunning && args.Row.DataContext is BatchItem edited)
         await PreflightItemAsync(edited, false, default, false);
     };
-    BatchGrid.RowEditEnded += commitEditedTrack;
+    BatchGrid.RowEditEnded -= _commitEditedTrack;
+    BatchGrid.RowEditEnded += _commitEditedTrack = commitEditedTrack;
     cancelButton.Click += (_, _) => dialog.Close(false);
     dialog.Content = new Border
     {

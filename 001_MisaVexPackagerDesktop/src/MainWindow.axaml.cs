@@ -257,7 +257,7 @@ public sealed partial class MainWindow : Window
         OpenDiagnosticLog.Click += (_, _) =>
         {
             if (_diagnosticPath is null) return;
-            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_diagnosticPath) { UseShellExecute = true }); }
+            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_diagnosticPath) { UseShellExecute = true })?.Dispose(); }
             catch { AppendLog("Open the diagnostic log: " + _diagnosticPath); }
         };
         this.FindControl<Button>("OpenLogsFolder").Click += (_, _) => OpenLocalPath(PackagerLocalState.LogDirectory);

@@ -106,7 +106,11 @@ public sealed class TrackLanguagePicker : StackPanel
         };
         PropertyChanged += (_, change) =>
         {
-            if (change.Property == ValueProperty) Synchronize();
+            if (change.Property != ValueProperty) return;
+            // A Value that the custom box did not type (a bound track switching, say) leaves
+            // custom mode, so a listed code is selected again.
+            if (!Equals(change.NewValue, _custom.Text ?? "")) _customMode = false;
+            Synchronize();
         };
         Synchronize();
         PackagerUiLanguage.Localized(_custom);

@@ -174,9 +174,9 @@ public static class CpixClient
                 }
                 keys.Add(new ClearPackagingKey(kid, actualTrack, keyMaterial));
             }
-            // Unexpected KIDs were already rejected above, so a shorter list means a requested key
-            // was missing from the reply.
-            if (keys.Count != requestedTracks.Count)
+            // Unexpected KIDs were already rejected above, so fewer distinct KIDs mean a requested
+            // key was missing from the reply.
+            if (keys.Select(key => key.KeyId).Distinct(StringComparer.OrdinalIgnoreCase).Count() != requestedTracks.Count)
                 throw new FormatException("The CPIX response did not return every package-output key.");
             return keys;
         }

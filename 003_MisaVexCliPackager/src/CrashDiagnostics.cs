@@ -159,7 +159,7 @@ public static partial class CrashDiagnostics
             var start = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "wevtutil.exe")) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             // Newest first, at most 20 events created since the worker started; /e:Events wraps
             // them in one root element so the output parses as a single XML document.
-            foreach (var value in new[] { "qe", "Application", $"/q:*[System[(EventID=1000 or EventID=1026 or EventID=1001) and TimeCreated[@SystemTime>='{began.UtcDateTime:yyyy-MM-ddTHH:mm:ss.fffZ}']]]", "/f:xml", "/c:20", "/rd:true", "/e:Events" }) start.ArgumentList.Add(value);
+            foreach (var value in new[] { "qe", "Application", $"/q:*[System[(EventID=1000 or EventID=1026 or EventID=1001) and TimeCreated[@SystemTime>='{began.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture)}']]]", "/f:xml", "/c:20", "/rd:true", "/e:Events" }) start.ArgumentList.Add(value);
             using var p = Process.Start(start)!;
             // Both streams are read before waiting, so the query cannot block on a full pipe.
             var output = p.StandardOutput.ReadToEndAsync();

@@ -124,7 +124,11 @@ public static partial class CustomizedManifestWriter
             var line = lines[i];
             if (!line.StartsWith("#EXT-X-STREAM-INF:", StringComparison.OrdinalIgnoreCase))
             {
-                output.Add(line);
+                // An I-frame stream names its URI in the tag itself, so only the tag is dropped
+                // when it is taller than the limit.
+                var iFrame = line.StartsWith("#EXT-X-I-FRAME-STREAM-INF:", StringComparison.OrdinalIgnoreCase) ? ResolutionRegex().Match(line) : null;
+                if (iFrame is not { Success: true } || int.Parse(iFrame.Groups[2].Value, CultureInfo.InvariantCulture) <= maximumHeight)
+                    output.Add(line);
                 continue;
             }
 

@@ -387,9 +387,9 @@ public static partial class OutputVerifier
 
             foreach (var adaptation in protectedAdaptations)
             {
-                // Only direct ContentProtection children of the AdaptationSet count here, with a
-                // case-insensitive comparison of the full urn:uuid: value.
-                var present = adaptation.Elements().Any(element =>
+                // ContentProtection anywhere in the AdaptationSet counts here, as in the filter
+                // above, with a case-insensitive comparison of the full urn:uuid: value.
+                var present = adaptation.Descendants().Any(element =>
                     element.Name.LocalName == "ContentProtection" &&
                     string.Equals((string?)element.Attribute("schemeIdUri"), "urn:uuid:" + systemId, StringComparison.OrdinalIgnoreCase));
                 if (!present)

@@ -369,10 +369,10 @@ public sealed class PackagingApiClient : IDisposable
 
             return message;
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException)
         {
-            // The body may be a reverse-proxy or CDN page; keep its text and let
-            // the caller redact credential-like material before display.
+            // The body may be a reverse-proxy or CDN page, or JSON of another shape; keep its
+            // text and let the caller redact credential-like material before display.
             return body;
         }
     }

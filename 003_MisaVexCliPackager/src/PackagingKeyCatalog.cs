@@ -134,8 +134,7 @@ public static class PackagingKeyCatalog
     }
 
     /// <summary>
-    /// Applies the same selection rules as SelectDeclared to clear keys. Its exact lookup goes
-    /// through Find, which compares track types as stored.
+    /// Applies the same selection rules as SelectDeclared to clear keys, through Find.
     /// </summary>
     public static ClearPackagingKey Select(
         IReadOnlyList<ClearPackagingKey> keys,
@@ -195,13 +194,13 @@ public static class PackagingKeyCatalog
     }
 
     /// <summary>
-    /// Exact ordinal match on the stored TrackType, with no trimming or case folding. Returns the
-    /// first match or null.
+    /// Normalizes each stored TrackType before the ordinal match, as FindDeclared does, so stored
+    /// case or padding does not matter. Returns the first match or null.
     /// </summary>
     private static ClearPackagingKey? Find(
         IEnumerable<ClearPackagingKey> keys,
         string trackType) =>
-        keys.FirstOrDefault(key => string.Equals(key.TrackType, trackType, StringComparison.Ordinal));
+        keys.FirstOrDefault(key => NormalizeTrack(key.TrackType).Equals(trackType, StringComparison.Ordinal));
 
     /// <summary>
     /// Normalizes each stored track before comparing, so stored case or padding does not matter. An

@@ -13,8 +13,9 @@ public static class PackagingSessionFeedback
     public static string ForUnavailableSession(PackagingSession session)
     {
         // The status is matched after trimming and lowercasing, but an unrecognized status is
-        // echoed as originally written. Only completed sessions get no retry instruction.
-        var status = session.Status.Trim().ToLowerInvariant();
+        // echoed as originally written, and a missing one is unrecognized. Only completed sessions
+        // get no retry instruction.
+        var status = session.Status?.Trim().ToLowerInvariant();
         return status switch
         {
             "failed" => "Packaging failed: " + PackagingFailureReason(session.ErrorMessage) + "\n" + RetryInstruction,

@@ -388,6 +388,12 @@ public sealed class DesktopTests(PlatformServer server)
         await Until(() => window.OwnedWindows.Count == 0);
         Assert.Equal("Main mix (en) + dub-fr (und)", items[0].AudioTracksText);
         Assert.Equal("subs (und)", items[0].SubtitlesText);
+
+        // After two track dialogs, one row edit preflights the row once.
+        File.Delete(items[2].SourcePath);
+        EditCell(window, items[2], 1, "Song cut");
+        await Until(() => Text(window, "RunLog").Contains("song.mp3: The source file is missing."));
+        Assert.Single(Regex.Matches(Text(window, "RunLog"), "song.mp3: The source file is missing."));
     });
 
     [Fact]

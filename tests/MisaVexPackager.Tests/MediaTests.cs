@@ -72,6 +72,12 @@ public sealed class MediaTests(PlatformServer server) : PlatformTest(server)
         Assert.Equal(1, again.ExitCode);
         Assert.Contains("This Packaging Session is already completed.", again.Error);
 
+        // Clear keys keep the track types as the server wrote them; selection ignores case and padding.
+        using var audio = new ClearPackagingKey(Guid.NewGuid().ToString(), "Audio", new byte[16]);
+        using var video = new ClearPackagingKey(Guid.NewGuid().ToString(), " Video_HD ", new byte[16]);
+        Assert.Same(audio, PackagingKeyCatalog.Select([audio, video], "audio"));
+        Assert.Same(video, PackagingKeyCatalog.Select([audio, video], "video_hd"));
+
         // An output whose init segments lost their protection boxes no longer verifies.
         foreach (var mp4 in Directory.EnumerateFiles(output, "*.mp4", SearchOption.AllDirectories))
             File.WriteAllBytes(mp4, [0, 0, 0, 8, (byte)'f', (byte)'r', (byte)'e', (byte)'e']);
