@@ -122,13 +122,11 @@ public static partial class CustomizedManifestWriter
         for (var i = 0; i < lines.Length; i++)
         {
             var line = lines[i];
-            if (!line.StartsWith("#EXT-X-STREAM-INF:", StringComparison.OrdinalIgnoreCase))
+            // An I-frame stream names its URI in the tag itself, so it has no URI line to carry.
+            var iFrame = line.StartsWith("#EXT-X-I-FRAME-STREAM-INF:", StringComparison.OrdinalIgnoreCase);
+            if (!iFrame && !line.StartsWith("#EXT-X-STREAM-INF:", StringComparison.OrdinalIgnoreCase))
             {
-                // An I-frame stream names its URI in the tag itself, so only the tag is dropped
-                // when it is taller than the limit.
-                var iFrame = line.StartsWith("#EXT-X-I-FRAME-STREAM-INF:", StringComparison.OrdinalIgnoreCase) ? ResolutionRegex().Match(line) : null;
-                if (iFrame is not { Success: true } || int.Parse(iFrame.Groups[2].Value, CultureInfo.InvariantCulture) <= maximumHeight)
-                    output.Add(line);
+                output.Add(line);
                 continue;
             }
 
@@ -143,9 +141,9 @@ public static partial class CustomizedManifestWriter
                 output.Add(line);
                 // The URI line after the tag is copied with it, and advancing i keeps the loop
                 // from handling that line again.
-                if (i + 1 < lines.Length) output.Add(lines[++i]);
+                if (!iFrame && i + 1 < lines.Length) output.Add(lines[++i]);
             }
-            else if (i + 1 < lines.Length)
+            else if (!iFrame && i + 1 < lines.Length)
             {
                 i++;
             }
