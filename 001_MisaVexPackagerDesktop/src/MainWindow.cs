@@ -25,6 +25,7 @@ using System.Security.Cryptography;
 using Avalonia.Threading;
 namespace MisaVex.Packager.Desktop;
 
+/// <summary>Main desktop batch workflow for MISAVEX Multi-DRM encoder, protector, and uploader.</summary>
 public sealed partial class MainWindow : Window
 {
     private Process? _currentProcess;

@@ -1,6 +1,6 @@
 /*
- * A small progress window (MainWindow.2.axaml): a progress bar and its text, both bound to this
- * window's own Progress and ProgressText properties.
+ * A small progress window: a progress bar and its text, both bound to this window's own Progress
+ * and ProgressText properties.
  */
 using Avalonia;
 using Avalonia.Controls;
