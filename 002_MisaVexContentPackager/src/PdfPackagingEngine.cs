@@ -10,11 +10,10 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using MisaVex.Packager.Shared;
 using MisaVex.ProtectedContent.Core;
-using AssetCipher = MisaVex.ProtectedContent.Core.PdfPackage;
 
 namespace MisaVex.ContentPackager;
 
-public static partial class PdfPackagingEngine
+public static class PdfPackagingEngine
 {
     public const string FileName = "content.drxpdf";
     public const string ReceiptName = "pdf-release.json";
@@ -89,13 +88,13 @@ public static partial class PdfPackagingEngine
         {
             await using var output = new FileStream(stage, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
             ContentPackagingProgress.Phase("encrypting", 35, $"Encrypting the {label} with a fresh release key.");
-            AssetCipher.Encrypt(input, output, key, material.ContentId, material.ReleaseId, ct, kind);
+            PdfPackage.Encrypt(input, output, key, material.ContentId, material.ReleaseId, ct, kind);
             output.Flush(true);
             ContentPackagingProgress.Phase("verifying", 65, $"Authenticating the encrypted {label}.");
             output.Position = 0;
             // Rereads the staged file from the start and checks it against the server's content
             // and release IDs plus the plaintext length.
-            AssetCipher.Validate(output, key, new PdfPackageIdentity(material.ContentId, material.ReleaseId, input.Length), kind);
+            PdfPackage.Validate(output, key, new PdfPackageIdentity(material.ContentId, material.ReleaseId, input.Length), kind);
             output.Position = 0;
             // Records the lowercase hex SHA-256 of the whole ciphertext, which Publish recomputes
             // and compares. The kind is 'web' or null, and the content ID is stored only for
@@ -146,7 +145,7 @@ public static partial class PdfPackagingEngine
             receipt.Status is not ("encrypted" or "published"))
             throw new InvalidDataException("PDF receipt scope/version mismatch.");
         await using var file = new FileStream(Path.Combine(outputDirectory, web ? WebFileName : FileName), FileMode.Open, FileAccess.Read, FileShare.Read);
-        var local = AssetCipher.ReadIdentity(file, web ? ProtectedPackageKind.StaticWeb : ProtectedPackageKind.Document);
+        var local = PdfPackage.ReadIdentity(file, web ? ProtectedPackageKind.StaticWeb : ProtectedPackageKind.Document);
         file.Position = 0;
         // The identity read from the file, its length and a fresh hash must all match the receipt.
         // Any change to the ciphertext after packaging stops the upload.
