@@ -19,6 +19,7 @@ using Avalonia.Input.Platform;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using MisaVex.Packager.Presentation;
 using MisaVex.Packager.Shared;
 
 namespace MisaVex.Packager.Desktop;
@@ -139,9 +140,9 @@ public sealed partial class MainWindow : Window
     // batch.
     var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
     {
-      Title = MisaVex.Packager.Presentation.PackagerUiLanguage.Text(pdf ? "Add PDF files" : "Add video files"),
+      Title = PackagerUiLanguage.Text(pdf ? "Add PDF files" : "Add video files"),
       AllowMultiple = true,
-      FileTypeFilter = [new FilePickerFileType(pdf ? MisaVex.Packager.Presentation.PackagerUiLanguage.Text("PDF") : MisaVex.Packager.Presentation.PackagerUiLanguage.Text("Video")) {
+      FileTypeFilter = [new FilePickerFileType(pdf ? PackagerUiLanguage.Text("PDF") : PackagerUiLanguage.Text("Video")) {
         Patterns = pdf ? ["*.pdf"] : ["*.mp4", "*.mov", "*.mkv", "*.m4v", "*.webm", "*.avi", "*.mxf", "*.ts"]
       }]
     });
@@ -195,12 +196,12 @@ public sealed partial class MainWindow : Window
     if (_isRunning || BatchGrid.SelectedItem is not BatchItem item || item.IsPdf) return;
     var name = new TextBox { Name = "OriginalAudioName", Text = item.SourceAudioName };
     var language = new TrackLanguagePicker { Name = "OriginalAudioLanguage", Value = item.SourceAudioLanguage };
-    AutomationProperties.SetName(name, MisaVex.Packager.Shared.PackagerLanguage.Text("Track name"));
-    AutomationProperties.SetName(language, MisaVex.Packager.Shared.PackagerLanguage.Text("Language"));
+    AutomationProperties.SetName(name, PackagerLanguage.Text("Track name"));
+    AutomationProperties.SetName(language, PackagerLanguage.Text("Language"));
     var message = new TextBlock
     {
       Text = "Use the original soundtrack language, or und if it is unknown. Added audio tracks are kept separately.",
-      TextWrapping = Avalonia.Media.TextWrapping.Wrap
+      TextWrapping = TextWrapping.Wrap
     };
     var dialog = new Window
     {
@@ -232,7 +233,7 @@ public sealed partial class MainWindow : Window
     cancel.Click += (_, _) => dialog.Close();
     dialog.Content = new Border
     {
-      Background = Avalonia.Media.Brush.Parse("#F5F7FC"),
+      Background = Brush.Parse("#F5F7FC"),
       Padding = new Avalonia.Thickness(20),
       Child = new StackPanel
       {
@@ -246,11 +247,11 @@ public sealed partial class MainWindow : Window
         }
       }
     };
-    await MisaVex.Packager.Presentation.PackagerUiLanguage.Localized(dialog).ShowDialog(this);
+    await dialog.Localized().ShowDialog(this);
   }
 
   /// <summary>The main grid's row-edit preflight that the last track dialog attached.</summary>
-  private EventHandler<DataGridRowEditEndedEventArgs>? _commitEditedTrack;
+  private EventHandler<DataGridRowEditEndedEventArgs>? _preflightEditedRow;
 
   private async Task AddTracksAsync(bool subtitles)
   {
@@ -264,9 +265,9 @@ public sealed partial class MainWindow : Window
     if (_isRunning || BatchGrid.SelectedItem is not BatchItem item) return;
     var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
     {
-      Title = MisaVex.Packager.Shared.PackagerLanguage.Text(subtitles ? "Add subtitle files" : "Add audio tracks"),
+      Title = PackagerLanguage.Text(subtitles ? "Add subtitle files" : "Add audio tracks"),
       AllowMultiple = true,
-      FileTypeFilter = [new FilePickerFileType(MisaVex.Packager.Shared.PackagerLanguage.Text(subtitles ? "Subtitles" : "Audio")) {
+      FileTypeFilter = [new FilePickerFileType(PackagerLanguage.Text(subtitles ? "Subtitles" : "Audio")) {
         Patterns = subtitles ? ["*.vtt"] : ["*.m4a", "*.aac", "*.mp3", "*.wav", "*.flac", "*.ogg", "*.mp4"]
       }]
     });
@@ -322,7 +323,7 @@ public sealed partial class MainWindow : Window
     var message = new TextBlock
     {
       Text = "Choose a language from the list, or select Custom to enter a language tag. Use und when the language is unknown.",
-      TextWrapping = Avalonia.Media.TextWrapping.Wrap
+      TextWrapping = TextWrapping.Wrap
     };
     confirm.Click += (_, _) =>
     {
@@ -339,17 +340,17 @@ public sealed partial class MainWindow : Window
     // After a row of the main batch grid finishes editing, and while no batch is running, the
     // edited item is preflighted again. The handler an earlier dialog attached is removed first,
     // so the grid keeps a single one.
-    EventHandler<DataGridRowEditEndedEventArgs> commitEditedTrack = async (_, args) =>
+    EventHandler<DataGridRowEditEndedEventArgs> preflightEditedRow = async (_, args) =>
     {
       if (!_isRunning && args.Row.DataContext is BatchItem edited)
         await PreflightItemAsync(edited, false, default, false);
     };
-    BatchGrid.RowEditEnded -= _commitEditedTrack;
-    BatchGrid.RowEditEnded += _commitEditedTrack = commitEditedTrack;
+    BatchGrid.RowEditEnded -= _preflightEditedRow;
+    BatchGrid.RowEditEnded += _preflightEditedRow = preflightEditedRow;
     cancelButton.Click += (_, _) => dialog.Close(false);
     dialog.Content = new Border
     {
-      Background = Avalonia.Media.Brush.Parse("#F5F7FC"),
+      Background = Brush.Parse("#F5F7FC"),
       Padding = new Avalonia.Thickness(16),
       Child = new StackPanel
       {
@@ -363,7 +364,7 @@ public sealed partial class MainWindow : Window
       }
     };
     // The dialog result becomes the method's result: true from confirm, false from Cancel.
-    return await MisaVex.Packager.Presentation.PackagerUiLanguage.Localized(dialog).ShowDialog<bool>(this);
+    return await dialog.Localized().ShowDialog<bool>(this);
   }
 
   private async void ChooseOutput_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -371,7 +372,7 @@ public sealed partial class MainWindow : Window
     if (_isRunning) return;
     var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
     {
-      Title = MisaVex.Packager.Shared.PackagerLanguage.Text("Choose protected-output root"),
+      Title = PackagerLanguage.Text("Choose protected-output root"),
       AllowMultiple = false
     });
     // The handler continues only when a folder was picked and it has a local path.
@@ -381,8 +382,8 @@ public sealed partial class MainWindow : Window
     // Items already marked Ready are preflighted again, because their output location depends on
     // the new root.
     UpdateOutputFolders();
-    foreach (var blockedReadyItem in _items.Where(item => item.Status == "Ready"))
-      await PreflightItemAsync(blockedReadyItem, false, default, false);
+    foreach (var readyItem in _items.Where(item => item.Status == "Ready"))
+      await PreflightItemAsync(readyItem, false, default, false);
   }
 
   /// <summary>

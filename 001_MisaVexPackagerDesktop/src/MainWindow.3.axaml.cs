@@ -21,7 +21,6 @@ using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
-using AppUi = Avalonia.Application;
 using MisaVex.Packager.Shared;
 
 namespace MisaVex.Packager.Desktop;

@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window
         {
             // Files with no local path, or whose path is already in the batch (ignoring case), are
             // skipped silently.
-            if (!StorageItemExtensions.HasValue(file.TryGetLocalPath(), out string path) || _items.Any(item => item.SourcePath.Equals(path, StringComparison.OrdinalIgnoreCase)))
+            if (!file.TryGetLocalPath().HasValue(out string path) || _items.Any(item => item.SourcePath.Equals(path, StringComparison.OrdinalIgnoreCase)))
             {
                 continue;
             }

@@ -194,8 +194,7 @@ public sealed partial class MainWindow : Window
         };
         BatchGrid.CellEditEnded += (_, change) =>
         {
-            var editedRow = change.Row.DataContext;
-            if (editedRow is not BatchItem item || !ReferenceEquals(item, _editingIdentity))
+            if (change.Row.DataContext is not BatchItem item || !ReferenceEquals(item, _editingIdentity))
             {
                 return;
             }
@@ -239,29 +238,29 @@ public sealed partial class MainWindow : Window
         RevealKmsToken.LostFocus += (_, _) => HideSavedToken();
         _hideTokenTimer.Tick += (_, _) => HideSavedToken();
         Deactivated += (_, _) => HideSavedToken();
-        this.FindControl<Button>("BrowserSignIn").Click += BrowserSignIn_Click;
-        this.FindControl<Button>("BrowserSignOut").Click += BrowserSignOut_Click;
-        this.FindControl<Button>("SaveCredentials").Click += SaveCredentials_Click;
-        this.FindControl<Button>("TestCredentials").Click += TestCredentials_Click;
-        this.FindControl<Button>("AddFiles").Click += BrowseSources;
-        this.FindControl<Button>("RemoveFiles").Click += RemoveFiles_Click;
-        this.FindControl<Button>("ChooseOutput").Click += ChooseOutput_Click;
+        BrowserSignIn.Click += BrowserSignIn_Click;
+        BrowserSignOut.Click += BrowserSignOut_Click;
+        SaveCredentials.Click += SaveCredentials_Click;
+        TestCredentials.Click += TestCredentials_Click;
+        AddFiles.Click += BrowseSources;
+        RemoveFiles.Click += RemoveFiles_Click;
+        ChooseOutput.Click += ChooseOutput_Click;
         // If the help page cannot be launched, a log line tells the user to open it manually
         // instead.
-        this.FindControl<Button>("OpenHelp").Click += async (_, _) =>
+        OpenHelp.Click += async (_, _) =>
         {
             try { await Launcher.LaunchUriAsync(new Uri("https://docs.vendor.example/packaging/desktop")); }
             catch { AppendLog("Open https://docs.vendor.example/packaging/desktop in your browser for help."); }
         };
-        this.FindControl<Button>("CopyCommand").Click += CopyCommand_Click;
+        CopyCommand.Click += CopyCommand_Click;
         OpenDiagnosticLog.Click += (_, _) =>
         {
             if (_diagnosticPath is null) return;
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_diagnosticPath) { UseShellExecute = true })?.Dispose(); }
             catch { AppendLog("Open the diagnostic log: " + _diagnosticPath); }
         };
-        this.FindControl<Button>("OpenLogsFolder").Click += (_, _) => OpenLocalPath(PackagerLocalState.LogDirectory);
-        this.FindControl<Button>("JobHistory").Click += async (_, _) => await ShowHistoryAsync();
+        OpenLogsFolder.Click += (_, _) => OpenLocalPath(PackagerLocalState.LogDirectory);
+        JobHistory.Click += async (_, _) => await ShowHistoryAsync();
         CopyLogs.Click += async (_, _) => await CopyLogsAsync();
         LatestOutput.Click += (_, _) => RefreshLogView(false, true);
         ExpandOutput.Click += (_, _) => SetOutputExpanded(!_outputExpanded);
