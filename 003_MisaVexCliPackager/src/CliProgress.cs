@@ -7,6 +7,7 @@
 using System.IO;
 using System.Text;
 using System.Text.Json;
+using MisaVex.Packager.Shared;
 
 namespace MisaVex.CliPackager;
 
@@ -69,7 +70,7 @@ public static class CliProgress
         var safeMessage = SensitiveTextRedactor.Redact(message);
         var line = JsonSerializer.Serialize(new
         {
-            schemaVersion = 1,
+            schemaVersion = PackagerProtocol.SchemaVersion,
             timestamp = DateTimeOffset.UtcNow,
             type,
             phase,

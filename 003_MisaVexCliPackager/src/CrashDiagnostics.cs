@@ -28,7 +28,7 @@ public static partial class CrashDiagnostics
         for (int i = 0; i + 1 < args.Length; i++) if (args[i].Replace('_', '-') == "--diagnostic-log") requested = args[i + 1];
         // The worker's environment variable takes precedence over --diagnostic-log, and a fresh
         // path is generated only when neither is given.
-        Log = new PackagerDiagnosticLog(Environment.GetEnvironmentVariable(WorkerLog) ?? requested ?? PackagerDiagnosticLog.NewPath(), "1.0.0-beta.20");
+        Log = new PackagerDiagnosticLog(Environment.GetEnvironmentVariable(WorkerLog) ?? requested ?? PackagerDiagnosticLog.NewPath(), VersionInfo.Version);
         // The credential values from the environment and from the matching arguments below are
         // registered with the log before anything else is written to it.
         Log.RegisterSecrets(new[] { "MISAVEX_PACKAGING_TOKEN", "MISAVEX_PACKAGER_KMS_TOKEN", "MISAVEX_PACKAGER_ACCESS_KEY", "MISAVEX_PACKAGER_SITE_ID" }.Select(Environment.GetEnvironmentVariable));
@@ -38,24 +38,24 @@ public static partial class CrashDiagnostics
     }
     public static async Task<int> SuperviseAsync(string[] args)
     {
-        var session = new JobRunState();
+        var runState = new JobRunState();
         CrashDiagnostics.Initialize(args);
-        session.log = CrashDiagnostics.Log!;
+        runState.log = CrashDiagnostics.Log!;
         var options = CliArguments.Parse(args);
-        session.history = new PackagerJobHistory();
+        runState.history = new PackagerJobHistory();
         string jobId = Guid.NewGuid().ToString("N"), command = options.Command;
         string source = options.Optional("input-source") ?? options.Optional("input") ?? options.Optional("input-file") ?? string.Empty;
         // For upload and pdf-publish, a missing --output falls back to --input, and the result is
         // never null.
         string output = options.Optional("output") ?? ((options.Command is "upload" or "pdf-publish") ? options.Optional("input") : "") ?? "";
         string? contentKind = options.Optional("content-kind") ?? (options.Command == "pdf-publish" ? "pdf" : null);
-        session.job = new PackagerJob(jobId, "1.0.0-beta.20", command, source, output, "Running", "Starting", DateTimeOffset.UtcNow, null, Environment.ProcessId, session.log.Path, ContentKind: contentKind);
+        runState.job = new PackagerJob(jobId, VersionInfo.Version, command, source, output, "Running", "Starting", DateTimeOffset.UtcNow, null, Environment.ProcessId, runState.log.Path, ContentKind: contentKind);
         // The initial Running job is written before any worker is started.
-        session.sync = new object(); session.WriteJob(); session.active = null; session.cancelled = false;
-        Console.CancelKeyPress += session.OnCancelKeyPress;
+        runState.sync = new object(); runState.WriteJob(); runState.active = null; runState.cancelled = false;
+        Console.CancelKeyPress += runState.OnCancelKeyPress;
         // Not awaited: it keeps reading the supervisor's stdin for "cancel" lines while the
         // attempts run.
-        _ = Task.Run(session.ListenForCancelAsync);
+        _ = Task.Run(runState.ListenForCancelAsync);
         bool structured = options.Optional("progress-format") == "ndjson";
         string[] workerArgs = args;
         int result = 1;
@@ -64,14 +64,14 @@ public static partial class CrashDiagnostics
             // At most two attempts; the second happens only through the resume branch below.
             for (int attempt = 0; attempt < 2; attempt++)
             {
-                var sw = new OutputPump { RunState = session };
+                var pump = new OutputPump { RunState = runState };
                 // A cancellation that arrived between attempts ends with 130 and no worker is
                 // started.
-                if (sw.RunState.cancelled) { result = 130; break; }
+                if (pump.RunState.cancelled) { result = 130; break; }
                 // With a log at L, attempt 0 writes L.worker.log and the resume attempt writes
                 // L.recovery.log.
-                string? workerLog = sw.RunState.log.Path; string workerLogPath = attempt == 0 ? ".worker.log" : ".recovery.log";
-                string logPath = workerLog + workerLogPath;
+                string supervisorLogPath = pump.RunState.log.Path; string workerLogSuffix = attempt == 0 ? ".worker.log" : ".recovery.log";
+                string logPath = supervisorLogPath + workerLogSuffix;
                 var start = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, CreateNoWindow = true };
                 // Under the dotnet host, the application dll has to come before the forwarded
                 // arguments.
@@ -86,47 +86,47 @@ public static partial class CrashDiagnostics
                 using var process = new Process { StartInfo = start };
                 DateTimeOffset began = DateTimeOffset.UtcNow;
                 process.Start();
-                sw.RunState.active = process;
-                sw.RunState.log.Write($"Processing worker PID: {process.Id}; attempt {attempt + 1}; started {began:O}");
-                sw.sawFinal = false; sw.lastError = null;
+                pump.RunState.active = process;
+                pump.RunState.log.Write($"Processing worker PID: {process.Id}; attempt {attempt + 1}; started {began:O}");
+                pump.sawFinal = false; pump.lastError = null;
                 // Both redirected streams are drained while waiting for exit, so a full pipe
                 // cannot stall the worker.
                 await Task.WhenAll(
-                    sw.PumpStream(process.StandardOutput, false),
-                    sw.PumpStream(process.StandardError, true),
+                    pump.PumpStream(process.StandardOutput, false),
+                    pump.PumpStream(process.StandardError, true),
                     process.WaitForExitAsync());
-                sw.RunState.active = null; result = process.ExitCode;
-                sw.RunState.log.Link("Detailed worker log", logPath);
-                sw.RunState.log.Write($"Last processing step: {sw.RunState.job.Phase}; worker exit code: {result} (0x{result:X8}); normal completion event: {sw.sawFinal}");
+                pump.RunState.active = null; result = process.ExitCode;
+                pump.RunState.log.Link("Detailed worker log", logPath);
+                pump.RunState.log.Write($"Last processing step: {pump.RunState.job.Phase}; worker exit code: {result} (0x{result:X8}); normal completion event: {pump.sawFinal}");
                 // A crash lookup is only made for a failure that is not a cancellation and
                 // produced no final progress event.
-                if (result != 0 && result != 130 && !sw.sawFinal)
-                    await ReadWindowsCrashMetadataAsync(process.Id, began, sw.RunState.log);
+                if (result != 0 && result != 130 && !pump.sawFinal)
+                    await ReadWindowsCrashMetadataAsync(process.Id, began, pump.RunState.log);
                 // The worker's upload checkpoint sits beside its log, at logPath plus
                 // ".upload.json".
                 var upload = UploadRecoveryCheckpoint.Read(logPath + ".upload.json");
-                if (upload is not null) { sw.RunState.job = sw.RunState.job with { SessionId = upload.SessionId.ToString(), Output = upload.Output }; sw.RunState.WriteJob(); }
+                if (upload is not null) { pump.RunState.job = pump.RunState.job with { SessionId = upload.SessionId.ToString(), Output = upload.Output }; pump.RunState.WriteJob(); }
                 // Resume only after the first attempt, with no cancellation and no final event, on
                 // one of the exit codes listed in IsFatalExit, and when the checkpointed output
                 // still exists and is unpublished.
-                if (attempt == 0 && !sw.RunState.cancelled && !sw.sawFinal && IsFatalExit(result) &&
+                if (attempt == 0 && !pump.RunState.cancelled && !pump.sawFinal && IsFatalExit(result) &&
                     upload is not null && !upload.Published && Directory.Exists(upload.Output))
                 {
                     workerArgs = upload.ResumeArguments(options, structured);
-                    sw.RunState.log.Write("The upload worker stopped unexpectedly. Resuming protected output once with two transfers; encoding will not be repeated.");
+                    pump.RunState.log.Write("The upload worker stopped unexpectedly. Resuming protected output once with two transfers; encoding will not be repeated.");
                     Console.WriteLine(structured
-                        ? JsonSerializer.Serialize(new { schemaVersion = 1, type = "progress", phase = "uploading", message = "The upload worker stopped unexpectedly. Resuming protected output once with two transfers; encoding will not be repeated." })
+                        ? JsonSerializer.Serialize(new { schemaVersion = PackagerProtocol.SchemaVersion, type = "progress", phase = "uploading", message = "The upload worker stopped unexpectedly. Resuming protected output once with two transfers; encoding will not be repeated." })
                         : "The upload worker stopped unexpectedly. Resuming protected output once with two transfers; encoding will not be repeated.");
                     continue;
                 }
                 // On success Error is cleared; otherwise the last stderr message is used, or the
                 // exit code in hex.
-                sw.RunState.job = sw.RunState.job with { Error = result != 0 ? sw.lastError ?? $"Worker exited 0x{result:X8}. See diagnostic log." : null };
+                pump.RunState.job = pump.RunState.job with { Error = result != 0 ? pump.lastError ?? $"Worker exited 0x{result:X8}. See diagnostic log." : null };
                 break;
             }
             if (result is not 0 and not 130) {
-                var warning = $"Packaging stopped (exit 0x{result:X8}). Logs: {session.log.Path}";
-                Console.Error.WriteLine(structured ? JsonSerializer.Serialize(new { schemaVersion = 1, type = "diagnostic", message = warning, logPath = session.log.Path }) : warning);
+                var warning = $"Packaging stopped (exit 0x{result:X8}). Logs: {runState.log.Path}";
+                Console.Error.WriteLine(structured ? JsonSerializer.Serialize(new { schemaVersion = PackagerProtocol.SchemaVersion, type = "diagnostic", message = warning, logPath = runState.log.Path }) : warning);
             }
             return result;
         }
@@ -134,17 +134,17 @@ public static partial class CrashDiagnostics
         {
             // Error is recorded and the exception rethrown; the finally block still stamps and
             // writes the job.
-            session.job = session.job with { Error = PackagerDiagnosticLog.Summary(session.log.Redact(ex.Message), 320) };
-            session.log.Write(ex.ToString()); throw;
+            runState.job = runState.job with { Error = PackagerDiagnosticLog.Summary(runState.log.Redact(ex.Message), 320) };
+            runState.log.Write(ex.ToString()); throw;
         }
         finally
         {
-            session.active = null; Console.CancelKeyPress -= session.OnCancelKeyPress;
+            runState.active = null; Console.CancelKeyPress -= runState.OnCancelKeyPress;
             // 0 maps to Completed, 130 to Cancelled and anything else to Failed; result stays 1 if
             // an exception came before any worker exited.
-            session.job = session.job with { Status = result == 0 ? "Completed" : result == 130 ? "Cancelled" : "Failed", FinishedAt = DateTimeOffset.UtcNow, ExitCode = result };
-            session.WriteJob();
-            session.log.Write($"Job {session.job.Id}: {session.job.Status}; history: {PackagerLocalState.LogDirectory}");
+            runState.job = runState.job with { Status = result == 0 ? "Completed" : result == 130 ? "Cancelled" : "Failed", FinishedAt = DateTimeOffset.UtcNow, ExitCode = result };
+            runState.WriteJob();
+            runState.log.Write($"Job {runState.job.Id}: {runState.job.Status}; history: {PackagerLocalState.LogDirectory}");
         }
     }
     /// <summary>

@@ -86,7 +86,7 @@ public sealed class PackagingApiClient : IDisposable
         if (!string.IsNullOrWhiteSpace(token))
             _http.DefaultRequestHeaders.Authorization = new("Bearer", token);
         _uploadCredentials = uploadCredentials;
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("MISAVEX-CLI-Packager/1.0.0-beta.20");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd("MISAVEX-CLI-Packager/" + VersionInfo.Version);
         // " ?a=1&b=2 " becomes "a=1&b=2"; blank input becomes null.
         _kmsQueryParameters = string.IsNullOrWhiteSpace(kmsQueryParameters) ? null : kmsQueryParameters.Trim().TrimStart('?');
     }
@@ -114,7 +114,7 @@ public sealed class PackagingApiClient : IDisposable
         http.DefaultRequestHeaders.Add("X-MISAVEX-Client-Id", accessKey.Trim());
         http.DefaultRequestHeaders.Add("X-MISAVEX-Client-Secret", packagerKmsToken.Trim());
         http.DefaultRequestHeaders.UserAgent.ParseAdd(
-            "MISAVEX-CLI-Packager/1.0.0-beta.20");
+            "MISAVEX-CLI-Packager/" + VersionInfo.Version);
         using HttpResponseMessage response = await http.PostAsJsonAsync(
             "api/v1/local-packaging-sessions/customized",
             request,
@@ -178,7 +178,7 @@ public sealed class PackagingApiClient : IDisposable
         http.DefaultRequestHeaders.Add("X-MISAVEX-Client-Id", accessKey.Trim());
         http.DefaultRequestHeaders.Add("X-MISAVEX-Client-Secret", packagerKmsToken.Trim());
         http.DefaultRequestHeaders.UserAgent.ParseAdd(
-            "MISAVEX-CLI-Packager/1.0.0-beta.20");
+            "MISAVEX-CLI-Packager/" + VersionInfo.Version);
 
         using var response = await http.PostAsJsonAsync(
             "api/v1/local-packaging-credentials/validate",

@@ -112,16 +112,16 @@ internal partial class Program
             if (!CrashDiagnostics.IsWorker && PackagerUpdater.IsInstalled
                 && Environment.GetEnvironmentVariable("MISAVEX_PACKAGER_UPDATE_CHECKED") != "1")
             {
-                // The update log gets its own new path and the hard-coded version string, separate
-                // from the crash-diagnostics log used later.
+                // The update log gets its own new path and the packager's version, separate from the
+                // crash-diagnostics log used later.
                 var updateLog = new PackagerDiagnosticLog(
-                    PackagerDiagnosticLog.NewPath(), "1.0.0-beta.20");
+                    PackagerDiagnosticLog.NewPath(), VersionInfo.Version);
                 try
                 {
-                    // The same version literal is passed as the running version, so the resolver
-                    // compares candidates against it.
+                    // The same version is passed as the running version, so the resolver compares
+                    // candidates against it.
                     var candidate = await PackagerUpdater.ResolveAsync(
-                        "1.0.0-beta.20", updateLog,
+                        VersionInfo.Version, updateLog,
                         Console.Error.WriteLine, CancellationToken.None);
                     if (candidate is not null)
                     {
@@ -172,8 +172,8 @@ internal partial class Program
             }
             // Diagnostics are initialized for every other command, worker runs too, except version and the
             // help spellings, which stay free of diagnostic files.
-            var isDiagnosticsSupervisor = firstArgument is not ("version" or "help" or "--help" or "-h");
-            if (isDiagnosticsSupervisor)
+            var writesDiagnostics = firstArgument is not ("version" or "help" or "--help" or "-h");
+            if (writesDiagnostics)
                 CrashDiagnostics.Initialize(args);
             // Progress is started before dispatch and finished with the final exit code.
             // ExecuteAsync catches its own exceptions and returns a code, so Finish is reached for
@@ -262,7 +262,7 @@ internal partial class Program
 
     internal static int ShowVersion()
     {
-        Console.WriteLine("MISAVEX CLI Packager 1.0.0-beta.20");
+        Console.WriteLine($"MISAVEX CLI Packager {VersionInfo.Version}");
         return 0;
     }
 
@@ -817,7 +817,7 @@ internal partial class Program
         var packageId = grant.ObjectPrefix.TrimEnd('/').Split('/').Last();
         Console.WriteLine($"Package ID: {packageId}; files: {localInventory.Count:N0}; " +
             $"estimated upload: {estimatedBytes:N0} bytes; " +
-            $"parallel transfers: {uploadConcurrency}; automatic retries: {9} with backoff.");
+            $"parallel transfers: {uploadConcurrency}; automatic retries: {UploadRetryPolicy.MaximumAttempts - 1} with backoff.");
         // Upload progress starts at 85 so the first report, at least 86, always wins. The
         // compare-exchange loop lets only a strictly higher percent replace the stored one, even
         // when reports arrive on several threads, so the shown progress never moves backwards.
