@@ -130,7 +130,7 @@ public static class CpixClient
         
         // Maps each normalized rule KID to its trimmed, lowercased label. A missing list yields an
         // empty map, and a repeated KID makes ToDictionary throw.
-        var usageRuleElements = root.Element(Cpix + "ContentKeyUsageRuleList")
+        var usageRuleTracks = root.Element(Cpix + "ContentKeyUsageRuleList")
             ?.Elements(Cpix + "ContentKeyUsageRule")
             .Select(rule => new
             {
@@ -154,7 +154,7 @@ public static class CpixClient
                
                 // A KID with no usage rule falls back to its requested track, so a missing rule
                 // does not cause a rejection.
-                var actualTrack = usageRuleElements.TryGetValue(kid, out var usageRuleTrack) ? usageRuleTrack : expectedTrack;
+                var actualTrack = usageRuleTracks.TryGetValue(kid, out var usageRuleTrack) ? usageRuleTrack : expectedTrack;
                 if (!actualTrack.Equals(expectedTrack, StringComparison.Ordinal))
                     throw new FormatException($"The CPIX response changed the track binding for KID {kid}.");
                             

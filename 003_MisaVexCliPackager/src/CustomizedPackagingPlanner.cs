@@ -101,9 +101,9 @@ public static partial class CustomizedPackagingPlanner
         InputDescriptor[] optionalVideoInputs = arguments.Many("input-file")
             .Concat(arguments.Many("input")).Select(ParseDescriptor).ToArray();
         InputDescriptor[] audioInputs = arguments.Many("audio").Select(ParseDescriptor).ToArray();
-        // Despite its name, videoInputs also holds the --audio descriptors. The probing loop
-        // handles them all alike and tells them apart through explicitAudio.
-        InputDescriptor[] videoInputs = optionalVideoInputs.Concat(audioInputs).ToArray();
+        // probedInputs holds the video descriptors followed by the --audio descriptors. The probing
+        // loop handles them all alike and tells them apart through explicitAudio.
+        InputDescriptor[] probedInputs = optionalVideoInputs.Concat(audioInputs).ToArray();
         // Full paths compared without case. A later check uses this set to find --audio files that
         // turn out to contain video, even when a path was written differently.
         HashSet<string> explicitAudio = audioInputs.Select(descriptor => Path.GetFullPath(descriptor.Path))
@@ -112,7 +112,7 @@ public static partial class CustomizedPackagingPlanner
             throw new ArgumentException("Use either --input_source for one master source or repeated --input_file values for pre-encoded video tracks, not both.");
         // In source mode no further file is needed, so the lower bound applies only without
         // --input_source. The cap of 32 covers files given with and without a source.
-        if (videoInputs.Length > 32 || (string.IsNullOrWhiteSpace(sourcePath) && videoInputs.Length < 1))
+        if (probedInputs.Length > 32 || (string.IsNullOrWhiteSpace(sourcePath) && probedInputs.Length < 1))
             throw new ArgumentException("Use between one and 32 combined --input_file and --audio values.");
 
         List<MediaVideoInput> videoTracks = [];
@@ -213,9 +213,9 @@ public static partial class CustomizedPackagingPlanner
 
         // Probes every pre-encoded or explicit audio file in order. The first file's probed
         // duration becomes the reference when there is no source.
-        for (int index = 0; index < videoInputs.Length; index++)
+        for (int index = 0; index < probedInputs.Length; index++)
         {
-            InputDescriptor descriptor = videoInputs[index];
+            InputDescriptor descriptor = probedInputs[index];
             EnsureLocalInput(descriptor.Path, "input");
             MediaProbeResult media = await probeRunner.ProbeAsync(descriptor.Path, cancellationToken).ConfigureAwait(false);
             // Every file after the reference is checked for matching duration by
@@ -372,8 +372,8 @@ public static partial class CustomizedPackagingPlanner
             true);
         // The pre-encoded input plan is built only when nothing is encoded. Its first argument is
         // the path of the first audio track.
-        MediaInputPlan? legacy = encoding is null ? new MediaInputPlan(audioTracks[0].Path, videoTracks, null, audioTracks, subtitles, true) : null;
-        return new CustomizedPackagingPlan(configuration, legacy, string.IsNullOrWhiteSpace(sourcePath) ? null : Path.GetFullPath(sourcePath), encoding, subtitles, audioTracks, sourceAudioName, sourceAudioLanguage);
+        MediaInputPlan? preEncoded = encoding is null ? new MediaInputPlan(audioTracks[0].Path, videoTracks, null, audioTracks, subtitles, true) : null;
+        return new CustomizedPackagingPlan(configuration, preEncoded, string.IsNullOrWhiteSpace(sourcePath) ? null : Path.GetFullPath(sourcePath), encoding, subtitles, audioTracks, sourceAudioName, sourceAudioLanguage);
     }
 
     /// <summary>

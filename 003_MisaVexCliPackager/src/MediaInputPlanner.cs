@@ -323,11 +323,7 @@ public sealed class MediaProbeRunner
              "stream=codec_type,codec_name,profile,level,refs,width,height,avg_frame_rate,r_frame_rate,color_primaries,color_transfer,color_space,color_range,pix_fmt:stream_disposition=attached_pic:format=duration",
              "-of", "json", fullPath],
             cancellationToken,
-            null,
-            null,
-            null,
-            null,
-            true);
+            keepFullOutput: true);
         if (result.ExitCode != 0)
         {
             throw new InvalidOperationException($"FFprobe could not analyze {Path.GetFileName(inputPath)}: {First(result.StandardError, result.StandardOutput)}");
@@ -404,11 +400,7 @@ public sealed class MediaProbeRunner
              "-show_entries", "frame=best_effort_timestamp_time", "-of", "json",
              Path.GetFullPath(inputPath)],
             cancellationToken,
-            null,
-            null,
-            null,
-            null,
-            true);
+            keepFullOutput: true);
         if (result.ExitCode != 0)
         {
             throw new InvalidOperationException(
