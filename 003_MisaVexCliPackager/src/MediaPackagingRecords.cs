@@ -20,7 +20,6 @@ using MisaVex.ContentPackager.Core;
 using MisaVex.Packager.Shared;
 using MisaVex.ProtectedContent.Core;
 using static MisaVex.ContentPackager.Core.Mp4BoxCencConstants;
-using Protocol = MisaVex.Packager.Shared.PackagerProtocol;
 
 namespace MisaVex.CliPackager;
 
